@@ -1,5 +1,3 @@
-using System.Fire.Container.IO;
-
 namespace System.Fire.Container {
     /// <summary>
     /// Read-only snapshot joining stored container data with name, mime and extension derived from

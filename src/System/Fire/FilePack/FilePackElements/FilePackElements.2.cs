@@ -101,6 +101,7 @@ namespace System.Fire.FilePack.FilePackElements {
         FileByteArray = 22,
         ShortFileComment = 23,
         FileIcon = 24,
-        FileImage = 25
+        FileImage = 25,
+        FileDataLink = 26
     }
 }
