@@ -326,12 +326,12 @@ namespace System.Fire.Serialize
             }
 
             // Standart Serialiter: Image
-            else if (o.GetType() == typeof(Image))
+            else if (o is Image)
             {
                 Debug.WriteLine("Image");
                 // The image is re-encoded as PNG and written as a length-prefixed MemoryStream, so
-                // the reader decodes it with Image.FromStream. The type check is exact, so
-                // subclasses of Image do not take this branch.
+                // the reader decodes it with Image.FromStream. Every image is of a subclass such
+                // as Bitmap, which takes this branch too.
                 MemoryStream imgStr = new MemoryStream();
                 ((Image)o).Save(imgStr, ImageFormat.Png);
                 SerializeObject(str, imgStr, size, encode);
@@ -936,7 +936,8 @@ namespace System.Fire.Serialize
                     }
                     else break;
                 }
-                // The returned stream is positioned at its end, after the written bytes.
+                // The returned stream is positioned at its start, ready to be read.
+                ms.Position = 0;
                 return ms;
             }
 
@@ -950,7 +951,7 @@ namespace System.Fire.Serialize
             // Standart Deserializer: Image
             else if (T == typeof(Image))
             {
-                // Image.FromStream receives the MemoryStream as returned, positioned at its end.
+                // Image.FromStream receives the MemoryStream as returned, positioned at its start.
                 return Image.FromStream(DeserializeObject<MemoryStream>(str, size, encode));
             }
 
@@ -1288,9 +1289,8 @@ namespace System.Fire.Serialize
                 fs.Close();
                 return o;
             }
-            // A missing file returns a new instance of ElemType, or an empty array when ElemType
-            // is itself an array type.
-            return createEmptyObject(ElemType);
+            // A missing file returns an empty array of ElemType.
+            return createEmptyObject(ElemType.MakeArrayType());
         }
 
         /// <summary>
@@ -1309,7 +1309,7 @@ namespace System.Fire.Serialize
                 fs.Close();
                 return o;
             }
-            return createEmptyObject(ElemType);
+            return createEmptyObject(ElemType.MakeArrayType());
         }
 
         /// <summary>
@@ -1339,7 +1339,7 @@ namespace System.Fire.Serialize
                 fs.Close();
                 return o;
             }
-            return createEmptyObject(ElemType);
+            return createEmptyObject(ElemType.MakeArrayType());
         }
 
         /// <summary>
@@ -1359,7 +1359,7 @@ namespace System.Fire.Serialize
                 fs.Close();
                 return o;
             }
-            return createEmptyObject(ElemType);
+            return createEmptyObject(ElemType.MakeArrayType());
         }
 
         /// <summary>
@@ -1413,7 +1413,7 @@ namespace System.Fire.Serialize
 
                 for (int i = 0; i < count; i++)
                 {
-                    (result as dynamic)[i] = Serializer.DeserializeObject(str, ElemType, size, encode);
+                    ((Array)result).SetValue(Serializer.DeserializeObject(str, ElemType, size, encode), i);
                 }
             }
             else
@@ -1438,9 +1438,10 @@ namespace System.Fire.Serialize
                     }
                 }
 
-                // In NullTerminated mode the result is an object[] rather than an array of
-                // ElemType, because elements are collected before their count is known.
-                result = Out.ToArray();
+                // Elements are collected before their count is known, then copied into an array
+                // of ElemType.
+                result = Array.CreateInstance(ElemType, Out.Count);
+                Array.Copy(Out.ToArray(), (Array)result, Out.Count);
             }
 
             return result;
@@ -1461,10 +1462,10 @@ namespace System.Fire.Serialize
             if (File.Exists(FilePath))
             {
                 var fs = new FileStream(FilePath, FileMode.Open);
-                object o = Serializer.DeserializeArray(fs, typeof(T), ArraySize.bits_32, StringEncoding.UTF8);
+                object o = Serializer.DeserializeArray(fs, typeof(T).GetElementType(), ArraySize.bits_32, StringEncoding.UTF8);
                 fs.Close();
-                // typeof(T) is passed as the element type, and the result is converted back to T
-                // through dynamic dispatch.
+                // T is the array type: its element type is read, and the result is converted back
+                // to T through dynamic dispatch.
                 return (T)(o as dynamic);
             }
             return createEmptyObject<T>();
@@ -1482,7 +1483,7 @@ namespace System.Fire.Serialize
             if (File.Exists(FilePath))
             {
                 var fs = new FileStream(FilePath, FileMode.Open);
-                object o = Serializer.DeserializeArray(fs, typeof(T), size, StringEncoding.UTF8);
+                object o = Serializer.DeserializeArray(fs, typeof(T).GetElementType(), size, StringEncoding.UTF8);
                 fs.Close();
                 return (T)(o as dynamic);
             }
@@ -1497,7 +1498,7 @@ namespace System.Fire.Serialize
         /// <returns>An Object</returns>
         public static T DeserializeArray<T>(Stream str)
         {
-            return (T)(Serializer.DeserializeArray(str, typeof(T), ArraySize.bits_32, StringEncoding.UTF8) as dynamic);
+            return (T)(Serializer.DeserializeArray(str, typeof(T).GetElementType(), ArraySize.bits_32, StringEncoding.UTF8) as dynamic);
         }
 
         /// <summary>
@@ -1512,7 +1513,7 @@ namespace System.Fire.Serialize
             if (File.Exists(FilePath))
             {
                 var fs = new FileStream(FilePath, FileMode.Open);
-                object o = Serializer.DeserializeArray(fs, typeof(T), ArraySize.bits_32, encode);
+                object o = Serializer.DeserializeArray(fs, typeof(T).GetElementType(), ArraySize.bits_32, encode);
                 fs.Close();
                 return (T)(o as dynamic);
             }
@@ -1532,7 +1533,7 @@ namespace System.Fire.Serialize
             if (File.Exists(FilePath))
             {
                 var fs = new FileStream(FilePath, FileMode.Open);
-                object o = Serializer.DeserializeArray(fs, typeof(T), size, encode);
+                object o = Serializer.DeserializeArray(fs, typeof(T).GetElementType(), size, encode);
                 fs.Close();
                 return (T)(o as dynamic);
             }
@@ -1548,7 +1549,7 @@ namespace System.Fire.Serialize
         /// <returns>An Object</returns>
         public static T DeserializeArray<T>(Stream str, StringEncoding encode)
         {
-            return (T)(Serializer.DeserializeArray(str, typeof(T), ArraySize.bits_32, encode) as dynamic);
+            return (T)(Serializer.DeserializeArray(str, typeof(T).GetElementType(), ArraySize.bits_32, encode) as dynamic);
         }
 
         /// <summary>
@@ -1561,7 +1562,7 @@ namespace System.Fire.Serialize
         /// <returns>An Object</returns>
         public static T DeserializeArray<T>(Stream str, ArraySize size, StringEncoding encode)
         {
-            return (T)(Serializer.DeserializeArray(str, typeof(T), size, encode) as dynamic);
+            return (T)(Serializer.DeserializeArray(str, typeof(T).GetElementType(), size, encode) as dynamic);
         }
         #endregion DESERIALIZE GENERIC
         #endregion ARRAY 
@@ -1585,11 +1586,8 @@ namespace System.Fire.Serialize
 
         private static T createEmptyObject<T>()
         {
-            TypeInfo Ty = typeof(T).GetTypeInfo();
-            // This requires a parameterless constructor on T, or a value type.
-            Object defaultVal = Activator.CreateInstance(Ty);
-
-            return (T)defaultVal;
+            // T is the array type, so this gives an empty array.
+            return (T)createEmptyObject(typeof(T));
         }
     }
 }

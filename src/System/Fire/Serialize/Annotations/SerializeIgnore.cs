@@ -1,9 +1,9 @@
 namespace System.Fire.Serialize.Annotations
 {
     /// <summary>
-    /// Marks a property that the serializer is to leave out; it carries no settings.
+    /// Marks a field that the serializer is to leave out; it carries no settings.
     /// </summary>
-    [AttributeUsage(AttributeTargets.Property)]
+    [AttributeUsage(AttributeTargets.Property | AttributeTargets.Field)]
     public class SerializeIgnore : Attribute
     {
         public SerializeIgnore()

@@ -239,21 +239,27 @@ namespace System.Fire.Serialize.Objects
             }
         }
 
+        private FileAttachment()
+        {
+        }
+
         /// <summary>
         /// Reads fields in the order ToDataStream writes them; changing one side needs the same
-        /// change on the other.
+        /// change on the other. The Serializer calls it to read a FileAttachment back.
         /// </summary>
-        public void FromDataStream(Stream str, ArraySize size, StringEncoding encode)
+        public static FileAttachment FromDataStream(Stream str, ArraySize size, StringEncoding encode)
         {
+            FileAttachment a = new FileAttachment();
             // Only the file name part is kept, so a stored path cannot change the name used by
             // Export.
-            _name = Path.GetFileName(Serializer.DeserializeObject<string>(str, size, encode));
-            _fullName = Serializer.DeserializeObject<string>(str, size, encode);
-            _size = Serializer.DeserializeObject<long>(str, size, encode);
+            a._name = Path.GetFileName(Serializer.DeserializeObject<string>(str, size, encode));
+            a._fullName = Serializer.DeserializeObject<string>(str, size, encode);
+            a._size = Serializer.DeserializeObject<long>(str, size, encode);
             // The FileInfo points at the stored path, which need not exist on this machine; the
             // content comes from the stream.
-            _fi = new FileInfo(_fullName);
-            _stream = Serializer.DeserializeObject<MemoryStream>(str, size, encode);
+            a._fi = new FileInfo(a._fullName);
+            a._stream = Serializer.DeserializeObject<MemoryStream>(str, size, encode);
+            return a;
         }
     }
 }
