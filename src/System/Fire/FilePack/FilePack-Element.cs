@@ -292,21 +292,7 @@ namespace System.Fire.FilePack
             FilePackElements.FPKeyWords KeyWord = this.KeyWords[ID];
             if (KeyWord != null)
             {
-                byte[] b = KeyWord.getBytes();
-				if ((this._settings | FilePackElements.eSet.Data_GZip) == this._settings)
-				{
-					MemoryStream z = new MemoryStream(b);
-					GZipStream decomp = new GZipStream(z, CompressionMode.Decompress);
-					StreamReader R = new StreamReader(decomp);
-					R.Close();
-					decomp.Close();
-					z.Close();
-					R.Dispose();
-					decomp.Dispose();
-					z.Dispose();
-				}
-                if ((this._settings | FilePackElements.eSet.Crypt) == this._settings)
-                    b = Decode(b, _Password);
+                byte[] b = unpack(KeyWord);
                 return (Image)(new ImageConverter().ConvertFrom(b));
             }
             else
@@ -321,21 +307,7 @@ namespace System.Fire.FilePack
         {
             if (fpk != null)
             {
-                byte[] b = fpk.getBytes();
-				if ((this._settings | FilePackElements.eSet.Data_GZip) == this._settings)
-				{
-					MemoryStream z = new MemoryStream(b);
-					GZipStream decomp = new GZipStream(z, CompressionMode.Decompress);
-					StreamReader R = new StreamReader(decomp);
-					R.Close();
-					decomp.Close();
-					z.Close();
-					R.Dispose();
-					decomp.Dispose();
-					z.Dispose();
-				}
-                if ((this._settings | FilePackElements.eSet.Crypt) == this._settings)
-                    b = Decode(b, _Password);
+                byte[] b = unpack(fpk);
                 return (Image)(new ImageConverter().ConvertFrom(b));
             }
             else
@@ -352,21 +324,7 @@ namespace System.Fire.FilePack
 			FilePackElements.FPKeyWords KeyWord = getKeywordByName(Name, FilePackElements.DataType.dtImage);
 			if (KeyWord != null)
 			{
-				byte[] b = KeyWord.getBytes();
-				if ((this._settings | FilePackElements.eSet.Data_GZip) == this._settings)
-				{
-					MemoryStream z = new MemoryStream(b);
-					GZipStream decomp = new GZipStream(z, CompressionMode.Decompress);
-					StreamReader R = new StreamReader(decomp);
-					R.Close();
-					decomp.Close();
-					z.Close();
-					R.Dispose();
-					decomp.Dispose();
-					z.Dispose();
-				}
-                if ((this._settings | FilePackElements.eSet.Crypt) == this._settings)
-					b = Decode(b, _Password);
+				byte[] b = unpack(KeyWord);
 				return (Image)(new ImageConverter().ConvertFrom(b));
 			}
 			else
@@ -382,25 +340,8 @@ namespace System.Fire.FilePack
             FilePackElements.FPKeyWords KWrd = this.KeyWords[ID];
             if (KWrd != null)
             {
-                byte[] b = KWrd.getBytes();
+                byte[] b = unpack(KWrd);
                 System.Text.Encoding enc = System.Text.Encoding.UTF8;
-                if ((this._settings | FilePackElements.eSet.Data_GZip) == this._settings)
-                {
-                    MemoryStream z = new MemoryStream(b);
-                    GZipStream decomp = new GZipStream(z, CompressionMode.Decompress);
-                    decomp.Write(b, 0, b.Length);
-                    StreamReader R = new StreamReader(decomp);
-                    b = (z.ToArray());
-                    decomp.Flush();
-                    R.Close();
-                    decomp.Close();
-                    z.Close();
-                    R.Dispose();
-                    decomp.Dispose();
-                    z.Dispose();
-                }
-                if ((this._settings | FilePackElements.eSet.Crypt) == this._settings)
-                    b = Decode(b, _Password);
                 return enc.GetString(b);
             }
             else
@@ -416,25 +357,8 @@ namespace System.Fire.FilePack
         {
             if (fpk != null)
             {
-                byte[] b = fpk.getBytes();
+                byte[] b = unpack(fpk);
                 System.Text.Encoding enc = System.Text.Encoding.UTF8;
-                if ((this._settings | FilePackElements.eSet.Data_GZip) == this._settings)
-                {
-                    MemoryStream z = new MemoryStream(b);
-                    GZipStream decomp = new GZipStream(z, CompressionMode.Decompress);
-                    decomp.Write(b, 0, b.Length);
-                    StreamReader R = new StreamReader(decomp);
-                    b = (z.ToArray());
-                    decomp.Flush();
-                    R.Close();
-                    decomp.Close();
-                    z.Close();
-                    R.Dispose();
-                    decomp.Dispose();
-                    z.Dispose();
-                }
-                if ((this._settings | FilePackElements.eSet.Crypt) == this._settings)
-                    b = Decode(b, _Password);
                 return enc.GetString(b);
             }
             else
@@ -448,28 +372,11 @@ namespace System.Fire.FilePack
         /// <param name="Name">Provide the Filename</param>
         public string getText(string Name)
         {
-            FilePackElements.FPKeyWords KWrd = getKeywordByName(Name,FilePackElements.DataType.dtImage);
+            FilePackElements.FPKeyWords KWrd = getKeywordByName(Name);
             if (KWrd != null)
             {
-                byte[] b = KWrd.getBytes();
+                byte[] b = unpack(KWrd);
                 System.Text.Encoding enc = System.Text.Encoding.UTF8;
-                if ((this._settings | FilePackElements.eSet.Data_GZip) == this._settings)
-                {
-                    MemoryStream z = new MemoryStream(b);
-                    GZipStream decomp = new GZipStream(z, CompressionMode.Decompress);
-                    decomp.Write(b, 0, b.Length);
-                    StreamReader R = new StreamReader(decomp);
-                    b = (z.ToArray());
-                    decomp.Flush();
-                    R.Close();
-                    decomp.Close();
-                    z.Close();
-                    R.Dispose();
-                    decomp.Dispose();
-                    z.Dispose();
-                }
-                if ((this._settings | FilePackElements.eSet.Crypt) == this._settings)
-                    b = Decode(b, _Password);
                 return enc.GetString(b);
             }
             else
@@ -486,24 +393,7 @@ namespace System.Fire.FilePack
             FilePackElements.FPKeyWords KWrd = this.KeyWords[ID];
             if (KWrd != null)
             {
-                byte[] b = KWrd.getBytes();
-                if ((this._settings | FilePackElements.eSet.Data_GZip) == this._settings)
-                {
-                    MemoryStream z = new MemoryStream(b);
-                    GZipStream decomp = new GZipStream(z, CompressionMode.Decompress);
-                    decomp.Write(b, 0, b.Length);
-                    StreamReader R = new StreamReader(decomp);
-                    b = z.ToArray();
-                    decomp.Flush();
-                    R.Close();
-                    decomp.Close();
-                    z.Close();
-                    R.Dispose();
-                    decomp.Dispose();
-                    z.Dispose();
-                }
-                if ((this._settings | FilePackElements.eSet.Crypt) == this._settings)
-                    b = Decode(b, _Password);
+                byte[] b = unpack(KWrd);
                 return enc.GetString(b);
             }
             else
@@ -519,24 +409,7 @@ namespace System.Fire.FilePack
         {
             if (fpk != null)
             {
-                byte[] b = fpk.getBytes();
-                if ((this._settings | FilePackElements.eSet.Data_GZip) == this._settings)
-                {
-                    MemoryStream z = new MemoryStream(b);
-                    GZipStream decomp = new GZipStream(z, CompressionMode.Decompress);
-                    decomp.Write(b, 0, b.Length);
-                    StreamReader R = new StreamReader(decomp);
-                    b = z.ToArray();
-                    decomp.Flush();
-                    R.Close();
-                    decomp.Close();
-                    z.Close();
-                    R.Dispose();
-                    decomp.Dispose();
-                    z.Dispose();
-                }
-                if ((this._settings | FilePackElements.eSet.Crypt) == this._settings)
-                    b = Decode(b, _Password);
+                byte[] b = unpack(fpk);
                 return enc.GetString(b);
             }
             else
@@ -550,27 +423,10 @@ namespace System.Fire.FilePack
         /// <param name="Name">Provide the Filename</param>
         public string getText(string Name,System.Text.Encoding enc)
         {
-            FilePackElements.FPKeyWords KWrd = getKeywordByName(Name, FilePackElements.DataType.dtImage);
+            FilePackElements.FPKeyWords KWrd = getKeywordByName(Name);
             if (KWrd != null)
             {
-                byte[] b = KWrd.getBytes();
-                if ((this._settings | FilePackElements.eSet.Data_GZip) == this._settings)
-                {
-                    MemoryStream z = new MemoryStream(b);
-                    GZipStream decomp = new GZipStream(z, CompressionMode.Decompress);
-                    decomp.Write(b, 0, b.Length);
-                    StreamReader R = new StreamReader(decomp);
-                    b = z.ToArray();
-                    decomp.Flush();
-                    R.Close();
-                    decomp.Close();
-                    z.Close();
-                    R.Dispose();
-                    decomp.Dispose();
-                    z.Dispose();
-                }
-                if ((this._settings | FilePackElements.eSet.Crypt) == this._settings)
-                    b = Decode(b, _Password);
+                byte[] b = unpack(KWrd);
                 return enc.GetString(b);
             }
             else
@@ -587,25 +443,8 @@ namespace System.Fire.FilePack
             FilePackElements.FPKeyWords KWrd = this.KeyWords[ID];
             if (KWrd != null)
             {
-                byte[] b = KWrd.getBytes();
+                byte[] b = unpack(KWrd);
                 System.Text.Encoding enc = System.Text.Encoding.ASCII; 
-                if ((this._settings | FilePackElements.eSet.Data_GZip) == this._settings)
-                {
-                    MemoryStream z = new MemoryStream(b);
-                    GZipStream decomp = new GZipStream(z, CompressionMode.Decompress);
-                    decomp.Write(b, 0, b.Length);
-                    StreamReader R = new StreamReader(decomp);
-                    b = z.ToArray();
-                    decomp.Flush();
-                    R.Close();
-                    decomp.Close();
-                    z.Close();
-                    R.Dispose();
-                    decomp.Dispose();
-                    z.Dispose();
-                }
-                if ((this._settings | FilePackElements.eSet.Crypt) == this._settings)
-                    b = Decode(b, _Password);
                 return enc.GetString(b);
             }
             else
@@ -621,25 +460,8 @@ namespace System.Fire.FilePack
         {
             if (fpk != null)
             {
-                byte[] b = fpk.getBytes();
+                byte[] b = unpack(fpk);
                 System.Text.Encoding enc = System.Text.Encoding.ASCII; 
-                if ((this._settings | FilePackElements.eSet.Data_GZip) == this._settings)
-                {
-                    MemoryStream z = new MemoryStream(b);
-                    GZipStream decomp = new GZipStream(z, CompressionMode.Decompress);
-                    decomp.Write(b, 0, b.Length);
-                    StreamReader R = new StreamReader(decomp);
-                    b = z.ToArray();
-                    decomp.Flush();
-                    R.Close();
-                    decomp.Close();
-                    z.Close();
-                    R.Dispose();
-                    decomp.Dispose();
-                    z.Dispose();
-                }
-                if ((this._settings | FilePackElements.eSet.Crypt) == this._settings)
-                    b = Decode(b, _Password);
                 return enc.GetString(b);
             }
             else
@@ -653,28 +475,11 @@ namespace System.Fire.FilePack
         /// <param name="Name">Provide the Filename</param>
         public string getData(string Name)
         {
-            FilePackElements.FPKeyWords KWrd = getKeywordByName(Name, FilePackElements.DataType.dtImage);
+            FilePackElements.FPKeyWords KWrd = getKeywordByName(Name);
             if (KWrd != null)
             {
-                byte[] b = KWrd.getBytes();
+                byte[] b = unpack(KWrd);
                 System.Text.Encoding enc = System.Text.Encoding.ASCII; 
-                if ((this._settings | FilePackElements.eSet.Data_GZip) == this._settings)
-                {
-                    MemoryStream z = new MemoryStream(b);
-                    GZipStream decomp = new GZipStream(z, CompressionMode.Decompress);
-                    decomp.Write(b, 0, b.Length);
-                    StreamReader R = new StreamReader(decomp);
-                    b = z.ToArray();
-                    decomp.Flush();
-                    R.Close();
-                    decomp.Close();
-                    z.Close();
-                    R.Dispose();
-                    decomp.Dispose();
-                    z.Dispose();
-                }
-                if ((this._settings | FilePackElements.eSet.Crypt) == this._settings)
-                    b = Decode(b, _Password);
                 return enc.GetString(b);
             }
             else
@@ -691,24 +496,7 @@ namespace System.Fire.FilePack
             FilePackElements.FPKeyWords KWrd = this.KeyWords[ID];
             if (KWrd != null)
             {
-                byte[] b = KWrd.getBytes();
-                if ((this._settings | FilePackElements.eSet.Data_GZip) == this._settings)
-                {
-                    MemoryStream z = new MemoryStream(b);
-                    GZipStream decomp = new GZipStream(z, CompressionMode.Decompress);
-                    decomp.Write(b, 0, b.Length);
-                    StreamReader R = new StreamReader(decomp);
-                    b = (z.ToArray());
-                    decomp.Flush();
-                    R.Close();
-                    decomp.Close();
-                    z.Close();
-                    R.Dispose();
-                    decomp.Dispose();
-                    z.Dispose();
-                }
-                if ((this._settings | FilePackElements.eSet.Crypt) == this._settings)
-                    b = Decode(b, _Password);
+                byte[] b = unpack(KWrd);
                 return b;
             }
             else
@@ -724,24 +512,7 @@ namespace System.Fire.FilePack
         {
             if (fpk != null)
             {
-                byte[] b = fpk.getBytes();
-                if ((this._settings | FilePackElements.eSet.Data_GZip) == this._settings)
-                {
-                    MemoryStream z = new MemoryStream(b);
-                    GZipStream decomp = new GZipStream(z, CompressionMode.Decompress);
-                    decomp.Write(b, 0, b.Length);
-                    StreamReader R = new StreamReader(decomp);
-                    b = (z.ToArray());
-                    decomp.Flush();
-                    R.Close();
-                    decomp.Close();
-                    z.Close();
-                    R.Dispose();
-                    decomp.Dispose();
-                    z.Dispose();
-                }
-                if ((this._settings | FilePackElements.eSet.Crypt) == this._settings)
-                    b = Decode(b, _Password);
+                byte[] b = unpack(fpk);
                 return b;
             }
             else
@@ -755,27 +526,10 @@ namespace System.Fire.FilePack
         /// <param name="Name">Provide the Filename</param>
         public byte[] getByteArray(string Name)
         {
-            FilePackElements.FPKeyWords KWrd = getKeywordByName(Name,FilePackElements.DataType.dtImage);
+            FilePackElements.FPKeyWords KWrd = getKeywordByName(Name);
             if (KWrd != null)
             {
-                byte[] b = KWrd.getBytes();
-                if ((this._settings | FilePackElements.eSet.Data_GZip) == this._settings)
-                {
-                    MemoryStream z = new MemoryStream(b);
-                    GZipStream decomp = new GZipStream(z, CompressionMode.Decompress);
-                    decomp.Write(b, 0, b.Length);
-                    StreamReader R = new StreamReader(decomp);
-                    b = (z.ToArray());
-                    decomp.Flush();
-                    R.Close();
-                    decomp.Close();
-                    z.Close();
-                    R.Dispose();
-                    decomp.Dispose();
-                    z.Dispose();
-                }
-                if ((this._settings | FilePackElements.eSet.Crypt) == this._settings)
-                    b = Decode(b, _Password);
+                byte[] b = unpack(KWrd);
                 return b;
             }
             else
@@ -792,24 +546,7 @@ namespace System.Fire.FilePack
             FilePackElements.FPKeyWords KWrd = this.KeyWords[ID];
             if (KWrd != null)
             {
-                byte[] b = KWrd.getBytes();
-                if ((this._settings | FilePackElements.eSet.Data_GZip) == this._settings)
-                {
-                    MemoryStream z = new MemoryStream(b);
-                    GZipStream decomp = new GZipStream(z, CompressionMode.Decompress);
-                    decomp.Write(b, 0, b.Length);
-                    StreamReader R = new StreamReader(decomp);
-                    b = (z.ToArray());
-                    decomp.Flush();
-                    R.Close();
-                    decomp.Close();
-                    z.Close();
-                    R.Dispose();
-                    decomp.Dispose();
-                    z.Dispose();
-                }
-                if ((this._settings | FilePackElements.eSet.Crypt) == this._settings)
-                    b = Decode(b, _Password);
+                byte[] b = unpack(KWrd);
                 return new MemoryStream(b);
             }
             else
@@ -825,24 +562,7 @@ namespace System.Fire.FilePack
         {
             if (fpk != null)
             {
-                byte[] b = fpk.getBytes();
-                if ((this._settings | FilePackElements.eSet.Data_GZip) == this._settings)
-                {
-                    MemoryStream z = new MemoryStream(b);
-                    GZipStream decomp = new GZipStream(z, CompressionMode.Decompress);
-                    decomp.Write(b, 0, b.Length);
-                    StreamReader R = new StreamReader(decomp);
-                    b = (z.ToArray());
-                    decomp.Flush();
-                    R.Close();
-                    decomp.Close();
-                    z.Close();
-                    R.Dispose();
-                    decomp.Dispose();
-                    z.Dispose();
-                }
-                if ((this._settings | FilePackElements.eSet.Crypt) == this._settings)
-                    b = Decode(b, _Password);
+                byte[] b = unpack(fpk);
                 return new MemoryStream(b);
             }
             else
@@ -855,27 +575,10 @@ namespace System.Fire.FilePack
         /// <param name="Name">Provide the Filename</param>
 		public System.IO.Stream getStream(string Name)
 		{
-			FilePackElements.FPKeyWords KWrd = getKeywordByName(Name, FilePackElements.DataType.dtImage);
+			FilePackElements.FPKeyWords KWrd = getKeywordByName(Name);
 			if (KWrd != null)
 			{
-				byte[] b = KWrd.getBytes();
-				if ((this._settings | FilePackElements.eSet.Data_GZip) == this._settings)
-				{
-					MemoryStream z = new MemoryStream(b);
-					GZipStream decomp = new GZipStream(z, CompressionMode.Decompress);
-					decomp.Write(b, 0, b.Length);
-					StreamReader R = new StreamReader(decomp);
-					b = (z.ToArray());
-					decomp.Flush();
-					R.Close();
-					decomp.Close();
-					z.Close();
-					R.Dispose();
-					decomp.Dispose();
-					z.Dispose();
-				}
-                if ((this._settings | FilePackElements.eSet.Crypt) == this._settings)
-					b = Decode(b, _Password);
+				byte[] b = unpack(KWrd);
 				return new MemoryStream(b);
 			}
 			else
@@ -891,24 +594,7 @@ namespace System.Fire.FilePack
             FilePackElements.FPKeyWords KWrd = this.KeyWords[ID];
             if (KWrd != null)
             {
-                byte[] b = KWrd.getBytes();
-                if ((this._settings | FilePackElements.eSet.Data_GZip) == this._settings)
-                {
-                    MemoryStream z = new MemoryStream(b);
-                    GZipStream decomp = new GZipStream(z, CompressionMode.Decompress);
-                    decomp.Write(b, 0, b.Length);
-                    StreamReader R = new StreamReader(decomp);
-                    b = (z.ToArray());
-                    decomp.Flush();
-                    R.Close();
-                    decomp.Close();
-                    z.Close();
-                    R.Dispose();
-                    decomp.Dispose();
-                    z.Dispose();
-                }
-                if ((this._settings | FilePackElements.eSet.Crypt) == this._settings)
-                    b = Decode(b, _Password);
+                byte[] b = unpack(KWrd);
                 return System.Reflection.Assembly.Load(b);
             }
             else
@@ -924,24 +610,7 @@ namespace System.Fire.FilePack
         {
             if (fpk != null)
             {
-                byte[] b = fpk.getBytes();
-                if ((this._settings | FilePackElements.eSet.Data_GZip) == this._settings)
-                {
-                    MemoryStream z = new MemoryStream(b);
-                    GZipStream decomp = new GZipStream(z, CompressionMode.Decompress);
-                    decomp.Write(b, 0, b.Length);
-                    StreamReader R = new StreamReader(decomp);
-                    b = (z.ToArray());
-                    decomp.Flush();
-                    R.Close();
-                    decomp.Close();
-                    z.Close();
-                    R.Dispose();
-                    decomp.Dispose();
-                    z.Dispose();
-                }
-                if ((this._settings | FilePackElements.eSet.Crypt) == this._settings)
-                    b = Decode(b, _Password);
+                byte[] b = unpack(fpk);
                 return System.Reflection.Assembly.Load(b);
             }
             else
@@ -954,27 +623,10 @@ namespace System.Fire.FilePack
         /// <param name="Name">Provide the Filename</param>
         public System.Reflection.Assembly getAssembly(string Name)
         {
-            FilePackElements.FPKeyWords KWrd = getKeywordByName(Name, FilePackElements.DataType.dtImage);
+            FilePackElements.FPKeyWords KWrd = getKeywordByName(Name);
             if (KWrd != null)
             {
-                byte[] b = KWrd.getBytes();
-                if ((this._settings | FilePackElements.eSet.Data_GZip) == this._settings)
-                {
-                    MemoryStream z = new MemoryStream(b);
-                    GZipStream decomp = new GZipStream(z, CompressionMode.Decompress);
-                    decomp.Write(b, 0, b.Length);
-                    StreamReader R = new StreamReader(decomp);
-                    b = (z.ToArray());
-                    decomp.Flush();
-                    R.Close();
-                    decomp.Close();
-                    z.Close();
-                    R.Dispose();
-                    decomp.Dispose();
-                    z.Dispose();
-                }
-                if ((this._settings | FilePackElements.eSet.Crypt) == this._settings)
-                    b = Decode(b, _Password);
+                byte[] b = unpack(KWrd);
                 return System.Reflection.Assembly.Load(b);
             }
             else

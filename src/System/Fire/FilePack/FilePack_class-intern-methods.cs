@@ -153,6 +153,8 @@ namespace System.Fire.FilePack
                 this.Cons("Data Count: " + keyCount.ToString());
                 if (_commentCount > 0)
                 {
+                    // Comments follow the entries' data.
+                    _streamBase.Position = offset;
                     _comments = new FilePackElements.FPComment[_commentCount];
                     for (Int32 i = 0; i < _commentCount; i++)
                         _comments[i] = new FilePackElements.FPComment(_stream);
@@ -304,6 +306,33 @@ namespace System.Fire.FilePack
                     int bx = (b[i] - (i % 256) - (b.Length % 256) - bxArr[i % j] - j +2048) % 256;
                     b[i] = (byte)bx;
                 }
+            }
+            return b;
+        }
+
+        /// <summary>
+        /// An entry is compressed by its type: data types under Data_GZip, text under Text_GZip.
+        /// </summary>
+        private static bool isGZip(FilePackElements.eSet Settings, FilePackElements.DataType type)
+        {
+            return (((Settings | FilePackElements.eSet.Data_GZip) == Settings) && (type == FilePackElements.DataType.dtBinaryData | type == FilePackElements.DataType.dtByteArray | type == FilePackElements.DataType.dtVideo | type == FilePackElements.DataType.dtUnsuportImage | type == FilePackElements.DataType.dtImage)) | (((Settings | FilePackElements.eSet.Text_GZip) == Settings) && type == FilePackElements.DataType.dtString);
+        }
+
+        /// <summary>
+        /// Returns an entry's content: the stored bytes are decrypted, then decompressed, the
+        /// reverse of the order they were written in.
+        /// </summary>
+        private byte[] unpack(FilePackElements.FPKeyWords K)
+        {
+            byte[] b = K.getBytes();
+            if ((this._settings | FilePackElements.eSet.Crypt) == this._settings)
+                b = Decode(b, _Password);
+            if (isGZip(this._settings, K.Type))
+            {
+                MemoryStream z = new MemoryStream();
+                using (GZipStream decomp = new GZipStream(new MemoryStream(b), CompressionMode.Decompress))
+                    decomp.CopyTo(z);
+                b = z.ToArray();
             }
             return b;
         }
@@ -466,7 +495,7 @@ namespace System.Fire.FilePack
 
                 foreach (FilePackElements.FPKeyWords K in KeyWords)
                 {
-                    string ftype = Extensions[K.FileExtension].Extensions;
+                    string ftype = this.Extension(K.FileExtension).Extensions;
                     string dest = Dir + (Dir.EndsWith(Path.DirectorySeparatorChar.ToString()) ? "" : Path.DirectorySeparatorChar.ToString()) + K.Keyword + (!String.IsNullOrEmpty(ftype) ? "." + ftype : "");
                     if (!isInsideDirectory(Dir, dest))
                     {
@@ -503,7 +532,7 @@ namespace System.Fire.FilePack
 
                 foreach (FilePackElements.FPKeyWords K in KeyWords)
                 {
-                    string ftype = Extensions[K.FileExtension].Extensions;
+                    string ftype = this.Extension(K.FileExtension).Extensions;
                     string dest = Dir + (Dir.EndsWith(Path.DirectorySeparatorChar.ToString()) ? "" : Path.DirectorySeparatorChar.ToString()) + K.Keyword + (!String.IsNullOrEmpty(ftype) ? "." + ftype : "");
                     if (!isInsideDirectory(Dir, dest))
                     {
@@ -642,6 +671,23 @@ namespace System.Fire.FilePack
             createFromDirectory1(DirPath, DestinationFile, Version, Settings, Console);
         }
 
+        /// <summary>
+        /// The number of entries a folder gives: files whose name, without the extension, is
+        /// shorter than 240 characters.
+        /// </summary>
+        private static UInt16 countKeys(string DirPath, string[] Files)
+        {
+            UInt16 keyCount = 0;
+            foreach (string file in Files)
+                if (file != DirPath)
+                {
+                    FileInfo Info = new FileInfo(file);
+                    string name = Info.FullName.Substring(DirPath.Length, Info.FullName.Length - DirPath.Length - Info.Extension.Length);
+                    if (name.Length < 240) keyCount++;
+                }
+            return keyCount;
+        }
+
         private static string createFilepathFromDir(string DirPath)
         {
             if (DirPath.EndsWith(Path.DirectorySeparatorChar.ToString())) DirPath = DirPath.Substring(0, DirPath.Length - Path.DirectorySeparatorChar.ToString().Length);
@@ -691,16 +737,7 @@ namespace System.Fire.FilePack
             string[] extArr = new string[0];
             sFileInfo[] fileinfos = new sFileInfo[0];
             int iinfo = 0;
-            UInt16 keyCount = 0;
-            foreach (string file in Files)
-                if (file != DirPath)
-                {
-                    FileInfo Info = new FileInfo(file);
-                    string name = Info.FullName.Substring(DirPath.Length, Info.FullName.Length - DirPath.Length - Info.Extension.Length);
-                    if (name.Length < 240) keyCount++;
-                }
-
-            W.Write(keyCount);
+            W.Write(countKeys(DirPath, Files));
             // Write Data
             foreach (string file in Files)
             {
@@ -744,13 +781,13 @@ namespace System.Fire.FilePack
                         };
                         FilePack.Cons("Packe '" + currentFileInfo.Name + "'", bCons);
                         byte[] fBuffer = File.ReadAllBytes(currentFileInfo.FullName);
-                        if ((Settings.DataGZip && (type == FilePackElements.DataType.dtBinaryData | type == FilePackElements.DataType.dtByteArray | type == FilePackElements.DataType.dtVideo | type == FilePackElements.DataType.dtUnsuportImage | type == FilePackElements.DataType.dtImage)) | (Settings.TextGZip && type == FilePackElements.DataType.dtString))
+                        if (isGZip(settings, type))
                         {
                             MemoryStream z = new MemoryStream();
                             GZipStream Compressor = new GZipStream(z, CompressionMode.Compress);
                             Compressor.Write(fBuffer, 0, fBuffer.Length);
-                            fBuffer = z.ToArray();
                             Compressor.Close();
+                            fBuffer = z.ToArray();
                             z.Close();
                             Compressor.Dispose();
                             z.Dispose();
@@ -765,8 +802,8 @@ namespace System.Fire.FilePack
                             {
                                 fBuffer = Encode(fBuffer);
                             }
-                            fileinfos[iinfo].FileSize = fBuffer.Length;
                         }
+                        fileinfos[iinfo].FileSize = fBuffer.Length;
                         File.WriteAllBytes(fileinfos[iinfo].Temp, fBuffer);
 
 
@@ -833,8 +870,6 @@ namespace System.Fire.FilePack
 
             bool passW = ((byte)((byte)this._settings | 1) == (byte)this._settings) && _Password != "";
             bool dataCrypt = ((this._settings | FilePackElements.eSet.Crypt) == this._settings) ;
-            bool gZipData = ((this._settings | FilePackElements.eSet.Data_GZip) == this._settings);
-            bool gZipTxt = ((this._settings | FilePackElements.eSet.Text_GZip) == this._settings);
             bool extantions = ((this._settings | FilePackElements.eSet.Extantions) == this._settings);
             
             FilePack.Cons("Create archive '" + BasePath.Name + "' using password: " + (passW ? "Yes" : "No"), bCons);
@@ -853,7 +888,7 @@ namespace System.Fire.FilePack
             string[] extArr = new string[0];
             sFileInfo[] fileinfos = new sFileInfo[0];
             int iinfo = 0;
-            W.Write(Convert.ToByte(keyCount)); 
+            W.Write(countKeys(DirPath, Files));
             // Write Data
             foreach (string file in Files)
             {
@@ -897,13 +932,13 @@ namespace System.Fire.FilePack
                         };
                         FilePack.Cons("Packe '" + currentFileInfo.Name + "'", bCons);
                         byte[] fBuffer = File.ReadAllBytes(currentFileInfo.FullName);
-                        if ((gZipData && (type == FilePackElements.DataType.dtBinaryData | type == FilePackElements.DataType.dtByteArray | type == FilePackElements.DataType.dtVideo | type == FilePackElements.DataType.dtUnsuportImage | type == FilePackElements.DataType.dtImage)) | (gZipTxt && type == FilePackElements.DataType.dtString))
+                        if (isGZip(_settings, type))
                         {
                             MemoryStream z = new MemoryStream();
                             GZipStream Compressor = new GZipStream(z, CompressionMode.Compress);
                             Compressor.Write(fBuffer, 0, fBuffer.Length);
-                            fBuffer = z.ToArray();
                             Compressor.Close();
+                            fBuffer = z.ToArray();
                             z.Close();
                             Compressor.Dispose();
                             z.Dispose();
@@ -918,8 +953,8 @@ namespace System.Fire.FilePack
                             {
                                 fBuffer = Encode(fBuffer);
                             }
-                            fileinfos[iinfo].FileSize = fBuffer.Length;
                         }
+                        fileinfos[iinfo].FileSize = fBuffer.Length;
                         File.WriteAllBytes(fileinfos[iinfo].Temp, fBuffer);
 
                         byte[] numArr1 = BitConverter.GetBytes(Convert.ToInt64(fileinfos[iinfo].FileSize));
@@ -961,6 +996,9 @@ namespace System.Fire.FilePack
                     File.Delete(info.Temp);
                 }
             }
+            // Comments follow the entries' data.
+            for (int i = 0; i < _commentCount; i++)
+                _comments[i].Write(W);
             W.Close();
             fS.Close();
             fS.Dispose();
@@ -1175,7 +1213,7 @@ namespace System.Fire.FilePack
         {
             if (File.Exists(Filepath))
             {
-                FileStream S = new FileStream(Filepath, FileMode.Open);
+                FileStream S = new FileStream(Filepath, FileMode.Open, FileAccess.Read);
 
                 //Remarks: ... Minimum, wenn wirklich nichts vorhanden ist ...
                 if (S.Length < 17)
@@ -1222,7 +1260,7 @@ namespace System.Fire.FilePack
         {
             if (File.Exists(Filepath))
             {
-                FileStream S = new FileStream(Filepath, FileMode.Open);
+                FileStream S = new FileStream(Filepath, FileMode.Open, FileAccess.Read);
 
                 //Remarks: ... Minimum, wenn wirklich nichts vorhanden ist ...
                 if (S.Length < 17)
@@ -1263,7 +1301,7 @@ namespace System.Fire.FilePack
         {
             if (File.Exists(Filepath))
             {
-                FileStream S = new FileStream(Filepath, FileMode.Open);
+                FileStream S = new FileStream(Filepath, FileMode.Open, FileAccess.Read);
 
                 //Remarks: ... Minimum, wenn wirklich nichts vorhanden ist ...
                 if (S.Length < 17)

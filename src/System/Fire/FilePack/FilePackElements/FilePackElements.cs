@@ -28,7 +28,7 @@ namespace System.Fire.FilePack.FilePackElements
             for (int c = 0; c < Len; c++)
                 bExt[c] = Reader.ReadByte();
 
-            this._Extensions = BitConverter.ToString(bExt);
+            this._Extensions = Enc.GetString(bExt);
         }
 
         public byte Len { get { return this._Len; } set { this._Len = value; } }
