@@ -120,6 +120,8 @@ namespace System.Fire.Container
         {
             _chunkSize = br.ReadInt32();
             this._offset = this._s.Position;
+            // New chunks go after the stored ones.
+            this._chunkCount = this.ChunkCount;
 
             return true;
         }

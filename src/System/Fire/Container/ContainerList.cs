@@ -69,8 +69,9 @@ namespace System.Fire.Container
         }
         ~ContainerList()
         {
-            ChunkFile.Close();
-            InfoFile.Close();
+            // Load may have failed before the two files were opened.
+            if (ChunkFile != null) ChunkFile.Close();
+            if (InfoFile != null) InfoFile.Close();
 
             for (int i = 0; i < _container.Count; i++)
             {
@@ -513,13 +514,13 @@ namespace System.Fire.Container
             {
                 int grpNum = _container.Count;
                 _container.Add(new List<Container>());
+                if (!Directory.Exists(_path + grpNum.ToString()))
+                    Directory.CreateDirectory(_path + grpNum.ToString());
                 _container[grpNum].Add(new Container((byte)grpNum, 0, _path + grpNum.ToString() + "\\0.cnt", size));
                 _container[grpNum].Add(new Container((byte)grpNum, 1, _path + grpNum.ToString() + "\\1.cnt", size));
                 _container[grpNum].Add(new Container((byte)grpNum, 2, _path + grpNum.ToString() + "\\2.cnt", size));
                 _container[grpNum].Add(new Container((byte)grpNum, 3, _path + grpNum.ToString() + "\\3.cnt", size));
 
-                if (!Directory.Exists(_path + grpNum.ToString()))
-                    Directory.CreateDirectory(_path + grpNum.ToString());
                 return grpNum;
             }
         }
@@ -646,6 +647,8 @@ namespace System.Fire.Container
         public bool ExportFile(ContainerFile File, string ExportPath)
         {
             FileInfo nfo = new FileInfo(ExportPath);
+            if (!Directory.Exists(nfo.DirectoryName))
+                Directory.CreateDirectory(nfo.DirectoryName);
             FileAttributes att = (new DirectoryInfo(nfo.DirectoryName)).Attributes;
 
             // OR-ing a flag into the attributes leaves them unchanged only when the flag is
@@ -659,8 +662,6 @@ namespace System.Fire.Container
             {
                 Debug.WriteLine(nfo.DirectoryName + " is Hidden");
             }
-            if (!Directory.Exists(nfo.DirectoryName))
-                Directory.CreateDirectory(nfo.DirectoryName);
 
             if (System.IO.File.Exists(ExportPath))
                 System.IO.File.Delete(ExportPath);
@@ -972,6 +973,8 @@ namespace System.Fire.Container
                 }
             }
 
+            // Returned at its start, so it reads from the first byte.
+            ms.Position = 0;
             return ms;
         }
         #endregion
@@ -1145,9 +1148,9 @@ namespace System.Fire.Container
                         possbileFileSize += (ulong)_container[i][u].ChunkSize;
                     }
                 }
-                // With 65532 unused slots of 8388608 bytes, the product is computed in int before
-                // the cast to ulong.
-                return possbileFileSize + (ulong)(num * _maxContainerSize);
+                // The product is computed in ulong: 65532 unused slots of 8388608 bytes overflow
+                // an int.
+                return possbileFileSize + (ulong)num * (ulong)_maxContainerSize;
             }
         }
         public long Size
@@ -1237,7 +1240,8 @@ namespace System.Fire.Container
                     Debug.WriteLine("ReadBytes X: " + _targetPos.ToString() + " | " + _targetLen.ToString() + " | " + _data.Length.ToString());
 
                     data = data.Concat(_data).ToArray();
-                    StartPos -= _targetLen;
+                    // Later chunks are read from their start.
+                    StartPos = 0;
                     targetLen -= _data.Length;
                 }
                 else
@@ -1286,10 +1290,10 @@ namespace System.Fire.Container
         }
         public int CloseStack(int StackId)
         {
-            // IsDone must be set before the last WriteStack, because GetBestContainer picks a
+            // IsDone must be set before the last writes, because GetBestContainer picks a
             // chunk size that fits the remaining bytes only for a finished stack.
             _stack[StackId].IsDone = true;
-            WriteStack(StackId);
+            WriteAllStack(StackId);
 
             ContainerFile file = new ContainerFile();
             // The stack's recorded positions form the file's chunk table in the 4-byte entry
@@ -1327,7 +1331,9 @@ namespace System.Fire.Container
         {
             Container cont = GetBestContainer(stack);
             // At most one chunk's worth of bytes is taken from the stack per call, and the slot
-            // returned by the container is recorded as the next chunk entry.
+            // returned by the container is recorded as the next chunk entry. Until the stack is
+            // done only full chunks are written, since every chunk but the last is read whole.
+            if (!stack.IsDone && stack.Size < cont.ChunkSize) return;
             ushort cpos = cont.WriteChunk(stack.read(cont.ChunkSize));
 
             stack.AddStackPosition(cont, cpos);

@@ -17,7 +17,7 @@ namespace System.Fire.Container {
         private int _position;
         private long _size;
         private long _writtenBytes;
-        private string _fileName;
+        private string _fileName = "";
 
         private System.Collections.Generic.List<byte> _stack = new System.Collections.Generic.List<byte>();
         private System.Collections.Generic.List<StackPositions> _stackPosition = new System.Collections.Generic.List<StackPositions>();
