@@ -83,9 +83,9 @@ namespace System.Fire.Ini
         {
             get
             {
-                // Only plain digits count as numeric, so a leading minus sign makes a signed
-                // getter return 0.
-                Regex reg = new Regex("^[0-9]+$");
+                // Digits with an optional leading minus sign; a negative value read as an unsigned
+                // type is out of its range.
+                Regex reg = new Regex("^-?[0-9]+$");
                 return reg.Match(_value).Success;
             }
         }
@@ -97,9 +97,9 @@ namespace System.Fire.Ini
         {
             get
             {
-                // Accepts one dot or comma between digit runs, e.g. 3.5 or 3,5; the character
-                // class also lets "|" through.
-                Regex reg = new Regex("^[0-9]+(?:[\\.|\\,][0-9]+)?$");
+                // Accepts an optional minus sign and one dot or comma between digit runs, e.g. 3.5
+                // or -3,5; the character class also lets "|" through.
+                Regex reg = new Regex("^-?[0-9]+(?:[\\.|\\,][0-9]+)?$");
                 return reg.Match(_value).Success;
             }
         }
