@@ -1,6 +1,6 @@
 #!/usr/bin/env bash
 # Installs the Debian packages that the build, the tests and the start need when they are
-# missing, then builds the program, the library, the tests and the server stand-in.
+# missing, then builds the program, the library, the tests, the server stand-in and the example.
 set -euo pipefail
 cd "$(dirname "$0")"
 missing=""
@@ -12,3 +12,4 @@ if [ -n "$missing" ]; then
 fi
 dotnet build -c Release tests/Fire.Tests
 dotnet build -c Release stubs/FireServer
+dotnet build -c Release examples/FireLibraryExample
