@@ -11,8 +11,12 @@ if ! openssl x509 -checkend 86400 -noout -in "$here/bin/cert.pem" >/dev/null 2>&
   openssl req -x509 -newkey rsa:2048 -nodes -keyout "$here/bin/key.pem" -out "$here/bin/cert.pem" -days 30 \
     -subj /CN=service.example -addext subjectAltName=DNS:service.example 2>/dev/null
 fi
+# Twice: for a new certificate whose subject Mono's BTLS store already holds, cert-sync adds the
+# new one and then removes the old one, which has the same file name; the second run adds it again.
+cert-sync --user "$here/bin/cert.pem" >/dev/null
 cert-sync --user "$here/bin/cert.pem" >/dev/null
 dotnet build -c Release "$here" >/dev/null
+if (exec 3<>/dev/tcp/127.0.0.1/443) 2>/dev/null; then echo "port 443 is already in use" >&2; exit 1; fi
 dotnet "$here/bin/Release/net10.0/FireServer.dll" --urls https://127.0.0.1:443 \
   --Kestrel:Certificates:Default:Path="$here/bin/cert.pem" --Kestrel:Certificates:Default:KeyPath="$here/bin/key.pem" \
   "$@" >"$here/bin/server.log" 2>&1 &

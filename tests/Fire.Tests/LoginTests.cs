@@ -114,7 +114,7 @@ sealed class Window : IDisposable
             T result = value();
             if (result != null) return result;
         }
-        throw new TimeoutException("The window did not get there in 30 seconds");
+        throw new TimeoutException("Not there in 30 seconds");
     }
 }
 
