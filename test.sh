@@ -4,7 +4,7 @@
 set -euo pipefail
 cd "$(dirname "$0")"
 ./build.sh
-server=$(stubs/FireServer/serve.sh --RequestLifetime=8)
+server=$(stubs/FireServer/serve.sh --RequestLifetime=10)
 trap 'kill $server' EXIT
 runner="$(dotnet nuget locals global-packages -l | sed 's/^global-packages: //')xunit.runner.console/2.9.3/tools/net472/xunit.console.exe"
 MONO_IOMAP=all xvfb-run -a mono "$runner" tests/Fire.Tests/bin/Release/net48/Fire.Tests.dll

@@ -9,7 +9,7 @@ using Xunit;
 
 /// <summary>
 /// F1 through RequestForm, created as Program.Main creates it, against the server stand-in that
-/// test.sh starts with a request lifetime of 8 seconds.
+/// test.sh starts with a request lifetime of 10 seconds.
 /// </summary>
 public class LoginTests
 {
@@ -63,6 +63,9 @@ public class LoginTests
             string nextId = Device.Pending(next);
             Assert.Matches("^[a-f0-9]{32}$", nextId);
             Assert.NotEqual(id, nextId);
+            // Ends the new request's event stream, which would hold one of the two connections
+            // that this process may open to the host.
+            Device.Call("POST", "/device/" + nextId + "/deny");
         }
     }
 
