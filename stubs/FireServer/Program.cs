@@ -97,7 +97,7 @@ app.MapPost("/fire/enroll/{id}", async (string id, HttpRequest http) =>
 app.MapPost("/fire/revoke/{id}", async (string id, HttpRequest http) =>
 {
     var body = await Body(http);
-    if (!requests.TryGetValue(id, out var request) || request.Session == null) return Results.NotFound();
+    if (!requests.TryGetValue(id, out var request)) return Results.NotFound();
     lock (request)
     {
         if (request.Session == null) return Results.NotFound();
