@@ -150,6 +150,33 @@ public class FilePackTests : IDisposable
     }
 
     [Fact]
+    public void ARelativeFolderWithAFileWithoutExtensionIsPackedAndSaved()
+    {
+        string inhalt = Path.Combine(root, "inhalt"), current = Environment.CurrentDirectory;
+        Directory.CreateDirectory(Path.Combine(inhalt, "unter"));
+        File.WriteAllText(Path.Combine(inhalt, "LIESMICH"), "lies mich");
+        File.WriteAllText(Path.Combine(inhalt, "gedicht.txt"), "ein Gedicht");
+        File.WriteAllText(Path.Combine(inhalt, "unter", "tief.txt"), "ganz tief");
+        Environment.CurrentDirectory = root;
+        try
+        {
+            FilePack.createFromDirectory("inhalt", "inhalt.bfp", eVersion.Version_1_0, new CreateSetting(true));
+            using (var pack = new FilePack("inhalt.bfp"))
+                pack.Save("inhalt", "saved.bfp");
+            foreach (string packed in new[] { "inhalt", "saved" })
+                using (var pack = new FilePack(packed + ".bfp"))
+                {
+                    Assert.Equal("lies mich", pack.getText("LIESMICH"));
+                    Assert.Equal("ein Gedicht", pack.getText("gedicht"));
+                    Assert.Equal("ganz tief", pack.getText("unter/tief"));
+                    pack.exportToDirectory(Path.Combine(root, packed + "-out"));
+                    Assert.Equal("lies mich", File.ReadAllText(Path.Combine(root, packed + "-out", "LIESMICH")));
+                }
+        }
+        finally { Environment.CurrentDirectory = current; }
+    }
+
+    [Fact]
     public void WhatIsNotAReadablePackIsRefusedWithItsOwnException()
     {
         string packed = Pack(new CreateSetting(Password));

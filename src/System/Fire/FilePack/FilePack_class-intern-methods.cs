@@ -732,6 +732,7 @@ namespace System.Fire.FilePack
             W.Write(dateToBytes());
             if (Settings.UsePassword & !String.IsNullOrEmpty(Settings.Password)) writePW1(ref W, Settings.Password);
             string[] Files = new string[0];
+            DirPath = Path.GetFullPath(DirPath);
             if (!DirPath.EndsWith(Path.DirectorySeparatorChar.ToString())) DirPath += Path.DirectorySeparatorChar.ToString();
             getFileList(DirPath, ref Files);
             string[] extArr = new string[0];
@@ -745,11 +746,11 @@ namespace System.Fire.FilePack
                 {
                     FileInfo currentFileInfo = new FileInfo(file);
                     byte ext = 0;
-                    if (Array.IndexOf(extArr, currentFileInfo.Extension.ToLower().Substring(1)) > -1)
+                    if (Array.IndexOf(extArr, currentFileInfo.Extension.ToLower().TrimStart('.')) > -1)
                     {
                         for (byte i = 0; i < extArr.Length; i++)
                         {
-                            if (extArr[i] == currentFileInfo.Extension.ToLower().Substring(1))
+                            if (extArr[i] == currentFileInfo.Extension.ToLower().TrimStart('.'))
                             {
                                 ext = i;
                                 break;
@@ -760,10 +761,10 @@ namespace System.Fire.FilePack
                     {
                         ext = (byte)extArr.Length;
                         Array.Resize(ref extArr, ext + 1);
-                        extArr[ext] = currentFileInfo.Extension.ToLower().Substring(1);
+                        extArr[ext] = currentFileInfo.Extension.ToLower().TrimStart('.');
                     }
 
-                    string name = currentFileInfo.FullName.Substring(DirPath.Length, currentFileInfo.FullName.Length - DirPath.Length - extArr[ext].Length - 1);
+                    string name = currentFileInfo.FullName.Substring(DirPath.Length, currentFileInfo.FullName.Length - DirPath.Length - currentFileInfo.Extension.Length);
                     FilePackElements.DataType type = getDataType(extArr[ext]);
                     if (name.Length < 240)
                     {
@@ -883,6 +884,7 @@ namespace System.Fire.FilePack
             W.Write(dateToBytes());
             if (passW) writePW1(ref W, _Password);
             string[] Files = new string[0];
+            DirPath = Path.GetFullPath(DirPath);
             if (!DirPath.EndsWith(Path.DirectorySeparatorChar.ToString())) DirPath += Path.DirectorySeparatorChar.ToString();
             getFileList(DirPath, ref Files);
             string[] extArr = new string[0];
@@ -896,11 +898,11 @@ namespace System.Fire.FilePack
                 {
                     FileInfo currentFileInfo = new FileInfo(file);
                     byte ext = 0;
-                    if (Array.IndexOf(extArr, currentFileInfo.Extension.ToLower().Substring(1)) > -1)
+                    if (Array.IndexOf(extArr, currentFileInfo.Extension.ToLower().TrimStart('.')) > -1)
                     {
                         for (byte i = 0; i < extArr.Length; i++)
                         {
-                            if (extArr[i] == currentFileInfo.Extension.ToLower().Substring(1))
+                            if (extArr[i] == currentFileInfo.Extension.ToLower().TrimStart('.'))
                             {
                                 ext = i;
                                 break;
@@ -911,10 +913,10 @@ namespace System.Fire.FilePack
                     {
                         ext = (byte)extArr.Length;
                         Array.Resize(ref extArr, ext + 1);
-                        extArr[ext] = currentFileInfo.Extension.ToLower().Substring(1);
+                        extArr[ext] = currentFileInfo.Extension.ToLower().TrimStart('.');
                     }
 
-                    string name = currentFileInfo.FullName.Substring(DirPath.Length, currentFileInfo.FullName.Length - DirPath.Length - extArr[ext].Length - 1);
+                    string name = currentFileInfo.FullName.Substring(DirPath.Length, currentFileInfo.FullName.Length - DirPath.Length - currentFileInfo.Extension.Length);
                     FilePackElements.DataType type = getDataType(extArr[ext]);
                     if (name.Length < 240)
                     {
