@@ -25,6 +25,8 @@ public class SerializerTests
         public DateTime Placed;
         public decimal Total;
         public Point Where;
+        public Version Release, Patch;
+        public Bitmap Logo;
         public Pair Pair;
         [SerializeIgnore] public string Note;
     }
@@ -37,8 +39,10 @@ public class SerializerTests
 
     static Order NewOrder(string note = null)
     {
+        var logo = new Bitmap(2, 3);
+        logo.SetPixel(0, 2, Color.FromArgb(90, 1, 2, 3));
         return new Order { Number = 42, Customer = "Jörg Ωmega", Lines = new List<int> { 3, -1, 70000 }, Placed = new DateTime(2026, 12, 14, 8, 30, 0),
-            Total = -1234.5678m, Where = new Point(-5, 6), Pair = new Pair { Left = 0.25, Right = "r" }, Note = note };
+            Total = -1234.5678m, Where = new Point(-5, 6), Release = new Version(2, 5), Patch = new Version("1.2.3"), Logo = logo, Pair = new Pair { Left = 0.25, Right = "r" }, Note = note };
     }
 
     [Fact]
@@ -79,7 +83,7 @@ public class SerializerTests
                     var stream = new MemoryStream();
                     Serializer.SerializeObject(stream, value, size, encoding);
                     stream.Position = 0;
-                    Type type = value is Image ? typeof(Image) : value.GetType();
+                    Type type = value.GetType();
                     object back = Serializer.DeserializeObject(stream, type, size, encoding);
                     if (encoding == StringEncoding.Asci && Plain(value).ToString().Any(c => c > 127)) continue;
                     Assert.True(Plain(value).Equals(Plain(back)), value + " in " + size + ", " + encoding + " came back as " + Plain(back));
@@ -161,7 +165,8 @@ public class SerializerTests
     {
         if (value is MemoryStream) return "stream " + Convert.ToBase64String(((MemoryStream)value).ToArray().Skip((int)((MemoryStream)value).Position).ToArray());
         if (value is Regex) return "regex " + value + " " + ((Regex)value).Options;
-        if (value is Bitmap) return "image " + ((Bitmap)value).Size + ((Bitmap)value).GetPixel(1, 1).ToArgb();
+        var image = value as Bitmap;
+        if (image != null) return "image " + image.Size + string.Join(",", Enumerable.Range(0, image.Width * image.Height).Select(i => image.GetPixel(i % image.Width, i / image.Width).ToArgb()));
         if (value is Font) return "font " + ((Font)value).Name + ((Font)value).Size + ((Font)value).Style + ((Font)value).Unit;
         if (value is Color) return "color " + ((Color)value).ToArgb();
         if (value is IEnumerable && !(value is string)) return value.GetType().Name + "[" + string.Join(",", ((IEnumerable)value).Cast<object>().Select(Plain)) + "]";

@@ -949,7 +949,7 @@ namespace System.Fire.Serialize
             }
 
             // Standart Deserializer: Image
-            else if (T == typeof(Image))
+            else if (typeof(Image).IsAssignableFrom(T))
             {
                 // Image.FromStream receives the MemoryStream as returned, positioned at its start.
                 return Image.FromStream(DeserializeObject<MemoryStream>(str, size, encode));
@@ -962,7 +962,7 @@ namespace System.Fire.Serialize
                 int a2 = DeserializeObject<int>(str, size, encode);
                 int a3 = DeserializeObject<int>(str, size, encode);
                 int a4 = DeserializeObject<int>(str, size, encode);
-                return new Version(a1, a2, a3, a4);
+                return a3 < 0 ? new Version(a1, a2) : a4 < 0 ? new Version(a1, a2, a3) : new Version(a1, a2, a3, a4);
             }
 
             // Standart Deserializer: Rectangle
