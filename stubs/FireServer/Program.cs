@@ -48,7 +48,9 @@ app.MapGet("/fire/events/{id}", async (string id, HttpContext context) =>
     for (int sent = Math.Max(1, request.History.Count - 1); !context.RequestAborted.IsCancellationRequested;)
     {
         Task changed = request.Changed;
-        foreach (string status in request.History.Skip(sent).ToList())
+        List<string> news;
+        lock (request) news = request.History.Skip(sent).ToList();
+        foreach (string status in news)
         {
             await context.Response.WriteAsync("data: {\"status\":\"" + status + "\"}\n\n");
             sent++;
