@@ -7,12 +7,15 @@ using System.Fire.Serialize.Property;
 using System.IO;
 using System.Linq;
 using System.Runtime.CompilerServices;
+using System.Runtime.ExceptionServices;
 using System.Text;
+using System.Threading;
 using Xunit;
 
 /// <summary>
 /// L4: files and objects in a ContainerList, the same out, after Save and reopening. A store holds
-/// its files while it lives, so it is reopened once the first instance has been collected.
+/// its files while it lives, so it is reopened once the first instance has been collected: that
+/// instance lives on a thread of its own, where no stale reference on the test thread can keep it.
 /// </summary>
 public class ContainerTests : IDisposable
 {
@@ -45,9 +48,18 @@ public class ContainerTests : IDisposable
         for (int i = 0; i < 3; i++) { GC.Collect(); GC.WaitForPendingFinalizers(); }
     }
 
+    static void OnOwnThread(Action work)
+    {
+        ExceptionDispatchInfo failure = null;
+        var thread = new Thread(() => { try { work(); } catch (Exception e) { failure = ExceptionDispatchInfo.Capture(e); } });
+        thread.Start();
+        thread.Join();
+        Collect();
+        failure?.Throw();
+    }
+
     byte[] Source(string name) { return File.ReadAllBytes(Path.Combine(files, name)); }
 
-    [MethodImpl(MethodImplOptions.NoInlining)]
     void Fill()
     {
         var list = new ContainerList(store);
@@ -59,8 +71,7 @@ public class ContainerTests : IDisposable
     [Fact]
     public void FilesAndObjectsComeBackAfterSaveAndReopening()
     {
-        Fill();
-        Collect();
+        OnOwnThread(Fill);
         var list = new ContainerList(store);
         Assert.Equal(2, list.NumFiles);
         Assert.Equal(Source("big.bin"), list.ReadBytes(0));
@@ -224,7 +235,6 @@ public class ContainerTests : IDisposable
         container.Close();
     }
 
-    [MethodImpl(MethodImplOptions.NoInlining)]
     void FillSmall(int from)
     {
         var list = new ContainerList(store);
@@ -236,10 +246,8 @@ public class ContainerTests : IDisposable
     [Fact]
     public void ObjectsAddedAfterReopeningLeaveTheEarlierOnesIntact()
     {
-        FillSmall(0);
-        Collect();
-        FillSmall(6);
-        Collect();
+        OnOwnThread(() => FillSmall(0));
+        OnOwnThread(() => FillSmall(6));
         var list = new ContainerList(store);
         Assert.Equal(Enumerable.Range(0, 12).Select(i => "object " + i), Enumerable.Range(0, 12).Select(i => list.GetObject<string>(i)));
     }
