@@ -48,9 +48,7 @@ app.MapGet("/fire/events/{id}", async (string id, HttpContext context) =>
     for (int sent = Math.Max(1, request.History.Count - 1); !context.RequestAborted.IsCancellationRequested;)
     {
         Task changed = request.Changed;
-        List<string> news;
-        lock (request) news = request.History.Skip(sent).ToList();
-        foreach (string status in news)
+        foreach (string status in request.StatusesFrom(sent))
         {
             await context.Response.WriteAsync("data: {\"status\":\"" + status + "\"}\n\n");
             sent++;
@@ -149,6 +147,7 @@ sealed class AccessRequest(string id, string code)
     public List<string> History { get; } = new() { "pending" };
     public string Status { get { lock (this) return History[^1]; } }
     public Task Changed { get { lock (this) return changed.Task; } }
+    public List<string> StatusesFrom(int index) { lock (this) return History.Skip(index).ToList(); }
     public static bool Final(string status) => status is "approved" or "denied" or "expired" or "revoked";
 
     /// <summary>Moves to status only from one of the given ones; the change wakes every watcher.</summary>
