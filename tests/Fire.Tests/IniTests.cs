@@ -1,6 +1,8 @@
 using System;
 using System.Fire.Ini;
+using System.Globalization;
 using System.IO;
+using System.Threading;
 using Xunit;
 
 /// <summary>
@@ -78,6 +80,21 @@ public class IniTests : IDisposable
         Assert.Equal(0, section["int"].Int32);
         Assert.Equal(0, section["int"].Double);
         Assert.Throws<OverflowException>(() => section["ushort"].Byte);
+
+        var culture = Thread.CurrentThread.CurrentCulture;
+        Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
+        try
+        {
+            section["double"].Double = 1.5;
+            Assert.Equal("1.5", section["double"].Value);
+            section["double"].Value = "-0.25";
+            Assert.Equal(-0.25, section["double"].Double);
+            Assert.Equal(-0.25m, section["double"].Decimal);
+        }
+        finally { Thread.CurrentThread.CurrentCulture = culture; }
+        var alone = new iniValue(null, null, "alone");
+        alone.Int32 = 5;
+        Assert.Equal(5, alone.Int32);
     }
 
     [Fact]

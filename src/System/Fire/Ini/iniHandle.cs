@@ -195,9 +195,8 @@ namespace System.Fire.Ini
                 System.IO.File.Delete(Path);
             // The file is rewritten from ToString; the writer's default encoding is UTF-8,
             // matching what Load reads.
-            StreamWriter writer = new StreamWriter(Path);
-            writer.Write(ToString());
-            writer.Close();
+            using (StreamWriter writer = new StreamWriter(Path))
+                writer.Write(ToString());
             // Flags are cleared only after the write has finished, so a failed write leaves them
             // set.
             _hasChanged = false;

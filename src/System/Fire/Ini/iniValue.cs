@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Text.RegularExpressions;
 
 namespace System.Fire.Ini
@@ -22,8 +23,7 @@ namespace System.Fire.Ini
             _name = Name;
             _Handler = Handler;
             _Categorie = Categorie;
-            // Handle and section may be null here, but the setters below use them without a check
-            // and then throw.
+            // Handle and section may be null here; every setter checks them before flagging a change.
             if (_Handler != null) _Handler.hasChanged = true;
             if (_Categorie != null) _Categorie.hasChanged = true;
         }
@@ -71,8 +71,8 @@ namespace System.Fire.Ini
             set
             {
                 _name = value;
-                _Categorie.hasChanged = true;
-                _Handler.hasChanged = true;
+                if (_Categorie != null) _Categorie.hasChanged = true;
+                if (_Handler != null) _Handler.hasChanged = true;
             }
         }
 
@@ -98,8 +98,8 @@ namespace System.Fire.Ini
             get
             {
                 // Accepts an optional minus sign and one dot or comma between digit runs, e.g. 3.5
-                // or -3,5; the character class also lets "|" through.
-                Regex reg = new Regex("^-?[0-9]+(?:[\\.|\\,][0-9]+)?$");
+                // or -3,5.
+                Regex reg = new Regex("^-?[0-9]+(?:[\\.\\,][0-9]+)?$");
                 return reg.Match(_value).Success;
             }
         }
@@ -119,8 +119,8 @@ namespace System.Fire.Ini
                 if (_value != value)
                 {
                     _value = value;
-                    _Categorie.hasChanged = true;
-                    _Handler.hasChanged = true;
+                    if (_Categorie != null) _Categorie.hasChanged = true;
+                    if (_Handler != null) _Handler.hasChanged = true;
                 }
             }
         }
@@ -135,9 +135,9 @@ namespace System.Fire.Ini
                 // Removes one pair of double quotes, then one pair of single quotes: "'a'" becomes
                 // a.
                 string _valQuo = _value.Trim();
-                if (_valQuo.StartsWith("\"") && _valQuo.EndsWith("\""))
+                if (_valQuo.Length > 1 && _valQuo.StartsWith("\"") && _valQuo.EndsWith("\""))
                     _valQuo = _valQuo.Substring(1, _valQuo.Length - 2);
-                if (_valQuo.StartsWith("'") && _valQuo.EndsWith("'"))
+                if (_valQuo.Length > 1 && _valQuo.StartsWith("'") && _valQuo.EndsWith("'"))
                     _valQuo = _valQuo.Substring(1, _valQuo.Length - 2);
                 return _valQuo;
             }
@@ -155,8 +155,8 @@ namespace System.Fire.Ini
                         _value = val;
                     else
                         _value = "\"" + val + "\"";
-                    _Categorie.hasChanged = true;
-                    _Handler.hasChanged = true;
+                    if (_Categorie != null) _Categorie.hasChanged = true;
+                    if (_Handler != null) _Handler.hasChanged = true;
                 }
             }
         }
@@ -179,8 +179,8 @@ namespace System.Fire.Ini
                 if (_value != Convert.ToString(value))
                 {
                     _value = Convert.ToString(value);
-                    _Categorie.hasChanged = true;
-                    _Handler.hasChanged = true;
+                    if (_Categorie != null) _Categorie.hasChanged = true;
+                    if (_Handler != null) _Handler.hasChanged = true;
                 }
             }
         }
@@ -202,8 +202,8 @@ namespace System.Fire.Ini
                 if (_value != Convert.ToString(value))
                 {
                     _value = Convert.ToString(value);
-                    _Categorie.hasChanged = true;
-                    _Handler.hasChanged = true;
+                    if (_Categorie != null) _Categorie.hasChanged = true;
+                    if (_Handler != null) _Handler.hasChanged = true;
                 }
             }
         }
@@ -224,8 +224,8 @@ namespace System.Fire.Ini
             {
                 if (_value != Convert.ToString(value))
                 {
-                    _Categorie.hasChanged = true;
-                    _Handler.hasChanged = true;
+                    if (_Categorie != null) _Categorie.hasChanged = true;
+                    if (_Handler != null) _Handler.hasChanged = true;
                     _value = Convert.ToString(value);
                 }
             }
@@ -248,8 +248,8 @@ namespace System.Fire.Ini
                 if (_value != Convert.ToString(value))
                 {
                     _value = Convert.ToString(value);
-                    _Categorie.hasChanged = true;
-                    _Handler.hasChanged = true;
+                    if (_Categorie != null) _Categorie.hasChanged = true;
+                    if (_Handler != null) _Handler.hasChanged = true;
                 }
             }
         }
@@ -271,8 +271,8 @@ namespace System.Fire.Ini
                 if (_value != Convert.ToString(value))
                 {
                     _value = Convert.ToString(value);
-                    _Categorie.hasChanged = true;
-                    _Handler.hasChanged = true;
+                    if (_Categorie != null) _Categorie.hasChanged = true;
+                    if (_Handler != null) _Handler.hasChanged = true;
                 }
             }
         }
@@ -291,8 +291,8 @@ namespace System.Fire.Ini
             {
                 if (_value != Convert.ToString(value))
                 {
-                    _Categorie.hasChanged = true;
-                    _Handler.hasChanged = true;
+                    if (_Categorie != null) _Categorie.hasChanged = true;
+                    if (_Handler != null) _Handler.hasChanged = true;
                     _value = Convert.ToString(value);
                 }
             }
@@ -301,7 +301,7 @@ namespace System.Fire.Ini
 
         /// <summary>
         /// <para>Der Wert als double</para>
-        /// <para>Bsp: statt 0,4 wird 0.4 benötigt!</para>
+        /// <para>Bsp: 0.4 und 0,4 werden gelesen, geschrieben wird 0.4</para>
         /// </summary>
         public double Double
         {
@@ -309,26 +309,25 @@ namespace System.Fire.Ini
             {
                 if (_value.Length == 0 || IsDecimal == false)
                     return 0;
-                // Conversion uses the current culture, so under a comma-decimal culture 0.4 is not
-                // read as 0.4; store numbers with the separator that culture expects.
-                return Convert.ToDouble(_value);
+                // Read and written with a dot whatever the culture; a comma is read as a dot.
+                return Convert.ToDouble(_value.Replace(',', '.'), CultureInfo.InvariantCulture);
             }
             set
             {
                 // Compares the numbers, not the text, so "1.0" set to 1 keeps its text and raises
-                // no flag.
-                if (value != this.Double)
+                // no flag; text that is no number is always replaced.
+                if (value != this.Double || !IsDecimal)
                 {
-                    _value = Convert.ToString(value);
-                    _Categorie.hasChanged = true;
-                    _Handler.hasChanged = true;
+                    _value = Convert.ToString(value, CultureInfo.InvariantCulture);
+                    if (_Categorie != null) _Categorie.hasChanged = true;
+                    if (_Handler != null) _Handler.hasChanged = true;
                 }
             }
         }
 
         /// <summary>
         /// <para>Der Wert als decimal</para>
-        /// <para>Bsp: statt 0,4 wird 0.4 benötigt!</para>
+        /// <para>Bsp: 0.4 und 0,4 werden gelesen, geschrieben wird 0.4</para>
         /// </summary>
         public decimal Decimal
         {
@@ -336,15 +335,15 @@ namespace System.Fire.Ini
             {
                 if (_value.Length == 0 || IsDecimal == false)
                     return decimal.Zero;
-                return Convert.ToDecimal(_value);
+                return Convert.ToDecimal(_value.Replace(',', '.'), CultureInfo.InvariantCulture);
             }
             set
             {
-                if (_value != Convert.ToString(value))
+                if (_value != Convert.ToString(value, CultureInfo.InvariantCulture))
                 {
-                    _value = Convert.ToString(value);
-                    _Categorie.hasChanged = true;
-                    _Handler.hasChanged = true;
+                    _value = Convert.ToString(value, CultureInfo.InvariantCulture);
+                    if (_Categorie != null) _Categorie.hasChanged = true;
+                    if (_Handler != null) _Handler.hasChanged = true;
                 }
             }
         }
@@ -365,8 +364,8 @@ namespace System.Fire.Ini
                 if (_value != Convert.ToString(value))
                 {
                     _value = Convert.ToString(value);
-                    _Categorie.hasChanged = true;
-                    _Handler.hasChanged = true;
+                    if (_Categorie != null) _Categorie.hasChanged = true;
+                    if (_Handler != null) _Handler.hasChanged = true;
                 }
             }
         }
@@ -390,8 +389,8 @@ namespace System.Fire.Ini
                     // Writes True or False only when the truth value changes, so "yes" set to true
                     // stays "yes".
                     _value = (value == true) ? "True" : "False";
-                    _Categorie.hasChanged = true;
-                    _Handler.hasChanged = true;
+                    if (_Categorie != null) _Categorie.hasChanged = true;
+                    if (_Handler != null) _Handler.hasChanged = true;
                 }
             }
         }
