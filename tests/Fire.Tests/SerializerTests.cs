@@ -67,7 +67,7 @@ public class SerializerTests
             true, false, (byte)200, (sbyte)-100, 'ж', (short)-2, (ushort)65000, -70000, 4000000000u, long.MinValue, ulong.MaxValue, 1.5f, -2.25,
             79228162514264337593543950335m, 0.0001m, new DateTime(1999, 12, 31, 23, 59, 59, 999), "", "Straße ✓", new[] { 1, -2, 3 }, new[] { "a", "", "Ω" },
             new[] { new[] { 1 }, new int[0] }, new List<string> { "x", "y" }, new MemoryStream(new byte[] { 0, 1, 255 }), new Regex("^a+$", RegexOptions.IgnoreCase),
-            new Uri("https://example.org/a?b=c"), new Version(1, 2, 3, 4), new CultureInfo("de-DE"), bitmap, Color.FromArgb(1, 2, 3, 4), new Point(1, -1),
+            new Uri("https://example.org/a?b=c"), new Uri("a/b?c", UriKind.Relative), new Version(1, 2, 3, 4), new CultureInfo("de-DE"), bitmap, Color.FromArgb(1, 2, 3, 4), new Point(1, -1),
             new PointF(1.5f, -0.5f), new Size(7, 8), new SizeF(7.5f, 8.5f), new Rectangle(1, 2, 3, 4), new RectangleF(1.5f, 2, 3, 4.5f),
             new Font(FontFamily.GenericSansSerif, 12.5f, FontStyle.Bold, GraphicsUnit.Point), NewOrder(), new Pair { Left = -1, Right = "x" }
         };
@@ -144,12 +144,46 @@ public class SerializerTests
         Assert.True(back.Export(new DirectoryInfo(folder)));
         Assert.Equal("Bericht über alles", File.ReadAllText(source));
         Assert.False(back.Export(source, false));
+
+        // A file another program holds open for reading only, and one that is gone before its
+        // content was read, followed by a value that must still come back.
+        string gone = Path.Combine(folder, "gone.txt");
+        File.WriteAllText(gone, "weg");
+        var missing = new FileAttachment(gone);
+        File.Delete(gone);
+        stream = new MemoryStream();
+        using (new FileStream(source, FileMode.Open, FileAccess.Read, FileShare.Read))
+        {
+            Assert.Equal(19, new FileAttachment(source).Data.Length);
+            Serializer.SerializeObject(stream, new FileAttachment(source));
+        }
+        Serializer.SerializeObject(stream, missing);
+        Serializer.SerializeObject(stream, 7);
+        stream.Position = 0;
+        Assert.Equal(19, Serializer.DeserializeObject<FileAttachment>(stream).Data.Length);
+        Assert.Equal(0, Serializer.DeserializeObject<FileAttachment>(stream).Data.Length);
+        Assert.Equal(7, Serializer.DeserializeObject<int>(stream));
         Directory.Delete(folder, true);
     }
 
     [Fact]
     public void NothingInGivesNothingBackAndATooLongArrayIsRefused()
     {
+        Order order = NewOrder();
+        order.Customer = null;
+        order.Lines = null;
+        var withNulls = new MemoryStream();
+        Serializer.SerializeObject(withNulls, order);
+        Serializer.SerializeArray(withNulls, new[] { "a", null, "b" });
+        withNulls.Position = 0;
+        Order orderBack = Serializer.DeserializeObject<Order>(withNulls);
+        Assert.Equal("", orderBack.Customer);
+        Assert.Empty(orderBack.Lines);
+        Assert.Equal(Plain(order.Pair), Plain(orderBack.Pair));
+        Assert.Equal(new[] { "a", "", "b" }, Serializer.DeserializeArray<string[]>(withNulls));
+        Assert.Throws<OverflowException>(() => Serializer.SerializeObject(new MemoryStream(), new string('x', 70000)));
+        Assert.Throws<OverflowException>(() => Serializer.SerializeObject(new MemoryStream(), new int[300], ArraySize.bits_8));
+
         var stream = new MemoryStream();
         Serializer.SerializeObject(stream, null);
         Assert.Equal(0, stream.Length);

@@ -230,8 +230,8 @@ namespace System.Fire.Serialize
         /// <param name="encode">The String Encoding</param>
         public static void SerializeObject(Stream str, object o, ArraySize size, StringEncoding encode)
         {
-            // A null value writes no bytes at all. The format has no null marker, so the reader
-            // cannot tell that a value was skipped.
+            // A null value writes no bytes at all; the format has no null marker. Null fields and
+            // array elements are therefore written as their type's empty value.
             if (o == null) return;
             var Ty = o.GetType().GetTypeInfo();
 
@@ -351,8 +351,7 @@ namespace System.Fire.Serialize
             else if (o.GetType() == typeof(Uri))
             {
                 Debug.WriteLine("Uri");
-                // OriginalString is stored as written. The reader passes it to new Uri(string),
-                // which throws for relative strings.
+                // OriginalString is stored as written; the reader accepts it relative or absolute.
                 SerializeObject(str, ((Uri)o).OriginalString, size, encode);
             }
 
@@ -540,7 +539,7 @@ namespace System.Fire.Serialize
                         if ((field.IsPublic || field.IsAssembly) && !field.IsStatic && field.GetCustomAttribute(typeof(SerializeIgnore)) == null)
                         {
                             Debug.WriteLine("- " + field.Name + " [" + (field.IsPublic ? "Y" : "N") + (field.IsAssembly ? "Y" : "N") + (field.IsStatic ? "Y" : "N") + "]");
-                            SerializeObject(str, field.GetValue(o), size, encode);
+                            SerializeObject(str, field.GetValue(o) ?? createEmptyObject(field.FieldType), size, encode);
                         }
 
                     return;
@@ -945,7 +944,7 @@ namespace System.Fire.Serialize
             else if (T == typeof(Uri))
             {
                 string s1 = DeserializeObject<String>(str, size, encode);
-                return new Uri(s1);
+                return new Uri(s1, UriKind.RelativeOrAbsolute);
             }
 
             // Standart Deserializer: Image
@@ -1232,11 +1231,10 @@ namespace System.Fire.Serialize
 
             if (size == ArraySize.bits_8)
             {
-                // The length is cast to byte, keeping only the low 8 bits, and then widened so
-                // GetBytes returns a buffer. Only the first byte is written. On little-endian
-                // hosts the 1-byte swap leaves it unchanged, and byte 0 is that low byte. For
-                // example, a length of 300 is written as 44.
-                sizeBytes = BitConverter.GetBytes((Int16)((byte)array.Length));
+                // The length must fit in a byte; it is widened so GetBytes returns a buffer, and
+                // only the first byte is written. On little-endian hosts the 1-byte swap leaves
+                // it unchanged. A length of 300 throws an OverflowException.
+                sizeBytes = BitConverter.GetBytes((Int16)checked((byte)array.Length));
                 sizeByteCount = 1;
             }
             else if (size == ArraySize.bits_32)
@@ -1247,8 +1245,8 @@ namespace System.Fire.Serialize
             else
             {
                 // This branch covers both bits_16 and NullTerminated. In NullTerminated mode the
-                // prefix is computed but never written.
-                sizeBytes = BitConverter.GetBytes((UInt16)array.Length);
+                // prefix is never written; otherwise a length above 65535 throws.
+                sizeBytes = BitConverter.GetBytes(size == ArraySize.NullTerminated ? (UInt16)array.Length : checked((UInt16)array.Length));
                 sizeByteCount = 2;
             }
 
@@ -1261,7 +1259,7 @@ namespace System.Fire.Serialize
             // strings and objects therefore follow the outer mode, and the reader must use the
             // same settings.
             foreach (var n in array)
-                Serializer.SerializeObject(str, n, size, encode);
+                Serializer.SerializeObject(str, n ?? createEmptyObject(array.GetType().GetElementType()), size, encode);
 
             // A single zero byte terminates a NullTerminated array. The reader peeks one byte
             // before each element, so an element whose encoding starts with a zero byte is read as
@@ -1570,6 +1568,8 @@ namespace System.Fire.Serialize
         private static object createEmptyObject(Type T)
         {
             TypeInfo Ty = T.GetTypeInfo();
+            // A string has no parameterless constructor; its empty value is "".
+            if (T == typeof(string)) return "";
             if (Ty.IsArray)
             {
                 // Array types have no parameterless constructor, so a length of 0 is passed to

@@ -116,9 +116,9 @@ namespace System.Fire.Serialize.Objects
                     _stream = new MemoryStream();
                 if (_stream.Length == 0)
                 {
-                    if (_fi.Exists)
+                    if (System.IO.File.Exists(_fi.FullName))
                     {
-                        FileStream f = new FileStream(_fi.FullName, FileMode.Open);
+                        FileStream f = new FileStream(_fi.FullName, FileMode.Open, FileAccess.Read);
                         // Copies in 10000-byte blocks until the memory stream is as long as the
                         // file; the loop depends on the file not shrinking while it is read.
                         while (_stream.Length < f.Length)
@@ -217,15 +217,15 @@ namespace System.Fire.Serialize.Objects
             Serializer.SerializeObject(str, (object)_name, size, encode);
             Serializer.SerializeObject(str, (object)_fullName, size, encode);
             Serializer.SerializeObject(str, (object)_size, size, encode);
-            // If there is no loaded content and the file does not exist, nothing is written after
-            // the size.
+            // If there is no loaded content and the file does not exist, an empty content is
+            // written, so FromDataStream always finds one.
             if (_stream != null && _stream.Length > 0)
             {
                 Serializer.SerializeObject(str, (object)_stream, size, encode);
             }
-            else if (_fi.Exists)
+            else if (System.IO.File.Exists(_fi.FullName))
             {
-                FileStream fs = new FileStream(_fi.FullName, FileMode.Open);
+                FileStream fs = new FileStream(_fi.FullName, FileMode.Open, FileAccess.Read);
                 // The length is written as uint, so a file of 4 GiB or more gets a truncated
                 // prefix.
                 Serializer.SerializeObject(str, (object)(uint)fs.Length, size, encode);
@@ -237,6 +237,8 @@ namespace System.Fire.Serialize.Objects
                 }
                 fs.Close();
             }
+            else
+                Serializer.SerializeObject(str, (object)(uint)0, size, encode);
         }
 
         private FileAttachment()
