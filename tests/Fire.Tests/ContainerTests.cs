@@ -199,7 +199,9 @@ public class ContainerTests : IDisposable
     {
         Directory.CreateDirectory(root + "/keys");
         string keyFile = Path.Combine(root, "keys", "list.cky");
+        File.WriteAllBytes(keyFile, new byte[] { 0x43, 0x4B, 0x45 });
         var keys = new ContainerKeyList(keyFile);
+        Assert.Equal(0, new ContainerKeyList(keyFile).Count);
         Assert.Equal(0, keys.Add());
         Assert.Equal(1, keys.Add(16));
         Assert.Equal(2, keys.Add(new byte[] { 1, 2, 3 }));
@@ -224,6 +226,24 @@ public class ContainerTests : IDisposable
         Assert.Equal(new byte[] { 9, 0, 0, 0, 0, 0, 0, 0 }, container.GetChunk(1, key));
         Assert.Equal(2, container.AddChunk(new byte[] { 7 }));
         Assert.Equal(new byte[] { 1, 2, 3, 4, 5, 6, 7, 8 }, container.GetChunk(0));
+        Assert.Equal(1, container.WriteChunk(1, new byte[] { 5, 5 }));
+        Assert.Equal(new byte[] { 5, 5, 0, 0, 0, 0, 0, 0 }, container.GetChunk(1));
+        Assert.False(container.IsFull);
+        Assert.False(container.IsQuadFull);
+        Assert.True(container.CanWriteChunk);
+    }
+
+    [Fact]
+    public void AStackEstimatesTheTimeLeftWhileItIsWritten()
+    {
+        var stack = new ContainerStack("upload.bin", 1000);
+        Thread.Sleep(100);
+        stack.add(new byte[100]);
+        Assert.InRange(stack.ExpectedTimeRemaining, 0.3, 60);
+        Assert.Equal(100, stack.read(500).Length);
+        Assert.Equal(0, stack.Size);
+        stack.IsDone = true;
+        Assert.Equal(0, stack.ExpectedTimeRemaining);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]

@@ -58,7 +58,7 @@ namespace System.Fire.Container
         public Byte ContainerId { get { return _containerId; } }
         public int ChunkSize { get { return _chunkSize; } }
         public UInt16 ChunkCount { get { return (UInt16)((_s.Length - _offset) / _chunkSize); } }
-        public Int64 MaxContainerSize { get { return ChunkSize * 65535; } }
+        public Int64 MaxContainerSize { get { return (Int64)ChunkSize * 65535; } }
         public String File { get { return _f; } set { this.Load(value); } }
 
         public bool Load(String File)
@@ -138,7 +138,7 @@ namespace System.Fire.Container
         public Byte[] GetChunk( UInt16 pos, ContainerKey Key )
         {
             Byte[] Chunk = new Byte[_chunkSize];
-            this._s.Position = (pos * _chunkSize) + _offset;
+            this._s.Position = ((Int64)pos * _chunkSize) + _offset;
             this._s.Read( Chunk, 0, Chunk.Length );
             if (Key != null)
             {
@@ -153,7 +153,7 @@ namespace System.Fire.Container
             this.bInUse = true;
             int pos = _chunkCount++;
             Array.Resize(ref bytes, _chunkSize);
-            this._s.Position = (pos * _chunkSize) + _offset; ;
+            this._s.Position = ((Int64)pos * _chunkSize) + _offset; ;
             this._s.Write(bytes, 0, this._chunkSize);
             this.bInUse = false;
             return (UInt16)pos;
@@ -161,7 +161,8 @@ namespace System.Fire.Container
         public UInt16 WriteChunk( UInt16 ChunkIndex, byte[] bytes )
         {
             this.bInUse = true;
-            this._s.Position = (ChunkIndex * _chunkSize) + _offset;
+            Array.Resize(ref bytes, _chunkSize);
+            this._s.Position = ((Int64)ChunkIndex * _chunkSize) + _offset;
             this._s.Write(bytes, 0, this._chunkSize);
             this.bInUse = false;
             return (UInt16)ChunkIndex;
@@ -174,9 +175,9 @@ namespace System.Fire.Container
         }
 
         public bool CanWriteChunk { get { if (this.bInUse) return false; else return this._chunkCount < 65535;  } }
-        public bool IsFull { get { return _chunkCount < 65535 - _chunkSize; } }
-        public bool IsHalfFull { get { return _chunkCount < 65535/2; } }
-        public bool IsQuadFull { get { return _chunkCount < 65535/4; } }
+        public bool IsFull { get { return _chunkCount >= 65535; } }
+        public bool IsHalfFull { get { return _chunkCount >= 65535/2; } }
+        public bool IsQuadFull { get { return _chunkCount >= 65535/4; } }
         public Int64 ContainerSize { get { return this._s.Length; } }
         public override string  ToString()
         {

@@ -174,17 +174,19 @@ namespace System.Fire.Container
             path = file;
             if (System.IO.File.Exists(file))
             {
-                FileStream _f = new FileStream(file, FileMode.Open);
-                if (_f.Length > 6)
+                using (FileStream _f = new FileStream(file, FileMode.Open))
                 {
-                    BinaryReader br = new BinaryReader(_f);
-                    Byte[] header_byte = br.ReadBytes(4);
-                    if (header_byte[0] == 0x43 && header_byte[1] == 0x4B && header_byte[2] == 0x45 && header_byte[3] == 0x59)
+                    if (_f.Length > 6)
                     {
-                        UInt16 Version = br.ReadUInt16();
-                        bool bLoad = this.LoadVersion_0101(br);
-                        _f.Close();
-                        return bLoad;
+                        BinaryReader br = new BinaryReader(_f);
+                        Byte[] header_byte = br.ReadBytes(4);
+                        if (header_byte[0] == 0x43 && header_byte[1] == 0x4B && header_byte[2] == 0x45 && header_byte[3] == 0x59)
+                        {
+                            UInt16 Version = br.ReadUInt16();
+                            bool bLoad = this.LoadVersion_0101(br);
+                            _f.Close();
+                            return bLoad;
+                        }
                     }
                 }
             }

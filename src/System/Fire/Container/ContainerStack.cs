@@ -80,9 +80,7 @@ namespace System.Fire.Container {
             long ticks = DateTime.Now.Ticks - this.lastRecivedTime;
             // Two calls within the same tick would otherwise divide by zero.
             if (ticks == 0) ticks = 1;
-            // Integer division: 4096 bytes over 10000 ticks gives 0, so the rate is only nonzero
-            // when more bytes than ticks arrive.
-            this.lastBytesPerTick = bytes.Length / ticks;
+            this.lastBytesPerTick = bytes.Length / (double)ticks;
             this.lastRecivedTime = DateTime.Now.Ticks;
         }
 
@@ -92,23 +90,20 @@ namespace System.Fire.Container {
             this._writtenBytes ++;
             long ticks = DateTime.Now.Ticks - this.lastRecivedTime;
             if (ticks == 0) ticks = 1;
-            // Integer division of 1 by a tick count of at least 1 is 1 only when ticks is 1,
-            // otherwise 0.
-            this.lastBytesPerTick = 1 / ticks;
+            this.lastBytesPerTick = 1d / ticks;
             this.lastRecivedTime = DateTime.Now.Ticks;
         }
 
         /// <summary>
         /// Takes bytes from the front of the buffer. Asking for more than is buffered returns only
-        /// what is there, yet position and Size still drop by the full length, so Size can go
-        /// negative.
+        /// what is there, and position and Size move by what was returned.
         /// </summary>
         public byte[] read (int length) {
-            this._position += length;
             int read = Math.Min(length, this._stack.Count);
+            this._position += read;
             byte[] r = this._stack.GetRange(0, read).ToArray();
             this._stack.RemoveRange(0, read);
-            this._size -= length;
+            this._size -= read;
             return r;
         }
 
@@ -151,13 +146,13 @@ namespace System.Fire.Container {
 
         public double ExpectedTimeRemaining {
             get {
-                // Returns a value only after endTime is set and with a known expected size;
-                // otherwise 0.
-                if (this.endTime != 0 && this.expectedSize > 0) {
+                // Seconds left while the transfer runs with a known expected size: the bytes still
+                // expected over the rate in bytes per tick, at 10000000 ticks a second; otherwise 0.
+                if (this.endTime == 0 && this.expectedSize > 0) {
                     if (this.lastBytesPerTick > 0) {
-                        return (this._writtenBytes / (System.DateTime.Now.Ticks - this.startTime) + this.lastBytesPerTick) / 2d * (this.expectedSize - this._writtenBytes) * 10000000d;
+                        return (this.expectedSize - this._writtenBytes) / ((this._writtenBytes / (double)(System.DateTime.Now.Ticks - this.startTime) + this.lastBytesPerTick) / 2d) / 10000000d;
                     } else {
-                        return this._writtenBytes / (System.DateTime.Now.Ticks - this.startTime) * (this.expectedSize - this._writtenBytes) * 10000000;
+                        return (this.expectedSize - this._writtenBytes) / (this._writtenBytes / (double)(System.DateTime.Now.Ticks - this.startTime)) / 10000000d;
                     }
                 } else {
                     return 0;
