@@ -16,7 +16,9 @@ using Xunit;
 /// L4: files and objects in a ContainerList, the same out, after Save and reopening. A store holds
 /// its files while it lives, so it is reopened once the first instance has been collected: that
 /// instance lives on a thread of its own, where no stale reference on the test thread can keep it.
+/// A store made from an empty path lies in the current directory, which FilePackTests changes too.
 /// </summary>
+[Collection("CurrentDirectory")]
 public class ContainerTests : IDisposable
 {
     readonly string root = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
@@ -180,7 +182,7 @@ public class ContainerTests : IDisposable
     {
         var list = new ContainerList(store);
         Assert.Equal(0, list.NumGroups);
-        Assert.Equal(256UL * 256 * 8 * 1024 * 1024, list.PossibleContainerListSize);
+        Assert.Equal(255UL * 256 * 8 * 1024 * 1024, list.PossibleContainerListSize);
         Assert.Equal(0, list.Size);
         list.WriteObject(1);
         Assert.Equal(1, list.NumGroups);
@@ -190,7 +192,7 @@ public class ContainerTests : IDisposable
         Assert.Equal(2, list.CreateGroup(512));
         Assert.Equal(3, list.NumGroups);
         Assert.Equal(12, list.NumContainers);
-        Assert.Equal(65528UL * 8 * 1024 * 1024 + 4 * 128 + 4 * 512, list.PossibleContainerListSize);
+        Assert.Equal(65272UL * 8 * 1024 * 1024 + 4 * 128 + 4 * 512, list.PossibleContainerListSize);
         Assert.Equal(size + 4 * 10, list.Size);
     }
 
@@ -270,6 +272,34 @@ public class ContainerTests : IDisposable
         OnOwnThread(() => FillSmall(6));
         var list = new ContainerList(store);
         Assert.Equal(Enumerable.Range(0, 12).Select(i => "object " + i), Enumerable.Range(0, 12).Select(i => list.GetObject<string>(i)));
+    }
+
+    [Fact]
+    public void AStoreKeepsItsGroupsAndIsSavedWhereItIsToldAndMovedWhole()
+    {
+        string other = Path.Combine(root, "other"), here = Path.Combine(root, "here"), current = Environment.CurrentDirectory;
+        OnOwnThread(() =>
+        {
+            var list = new ContainerList(store);
+            Assert.Equal(0, list.WriteObject("first"));
+            while (list.CreateGroup() != -1) { }
+            Assert.Equal(255, list.NumGroups);
+            Assert.True(list.Save(store));
+            Assert.True(File.Exists(Path.Combine(store, "files.cli")));
+            list.Path = other;
+            Assert.Equal(0, list.NumGroups);
+            Assert.Equal(0, list.WriteObject("second"));
+            Assert.Equal("second", list.GetObject<string>(0));
+        });
+        var again = new ContainerList(store);
+        Assert.Equal(255, again.NumGroups);
+        Assert.Equal("first", again.GetObject<string>(0));
+
+        Directory.CreateDirectory(here);
+        Environment.CurrentDirectory = here;
+        try { Assert.Equal(0, new ContainerList("").WriteObject("here")); }
+        finally { Environment.CurrentDirectory = current; }
+        Assert.True(File.Exists(Path.Combine(here, "keys.cli")));
     }
 
     [Fact]

@@ -12,6 +12,7 @@ using Xunit;
 /// <summary>
 /// L3: .bfp packs made from a folder, opened, read, exported and saved.
 /// </summary>
+[Collection("CurrentDirectory")]
 public class FilePackTests : IDisposable
 {
     const string Password = "c2VjcmV0";

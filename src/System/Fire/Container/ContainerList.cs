@@ -120,8 +120,8 @@ namespace System.Fire.Container
             DateTime saveNow = DateTime.Now;
 
             _path = getPath(Path);
-            if (!Directory.Exists(Path))
-                Directory.CreateDirectory(Path);
+            if (!Directory.Exists(_path))
+                Directory.CreateDirectory(_path);
 
             if (File.Exists(_path + "container.cli"))
             {
@@ -139,9 +139,9 @@ namespace System.Fire.Container
                     {
                         ushort version = br.ReadUInt16();
                         LoadVersion_0101(br);
-                        fs.Close();
                     }
                 }
+                fs.Close();
             }
 
             _files = new List<ContainerFile>();
@@ -159,9 +159,9 @@ namespace System.Fire.Container
                     {
                         ushort version = br.ReadUInt16();
                         LoadFileVersion_0101(br);
-                        fs.Close();
                     }
                 }
+                fs.Close();
             }
 
             _keys = new ContainerKeyList(_path + "keys.cli");
@@ -192,8 +192,7 @@ namespace System.Fire.Container
         {
             DateTime saveNow = DateTime.Now;
 
-            if (Path == "")
-                Path = Path = ".\\";
+            Path = getPath(Path);
             if (!Directory.Exists(Path))
                 Directory.CreateDirectory(Path);
 
@@ -371,7 +370,7 @@ namespace System.Fire.Container
                 // fewer, four more containers are created first.
                 if (contGoodList.Count >= 4)
                 {
-                    return contGoodList[new Random().Next(0, contGoodList.Count - 1)];
+                    return contGoodList[new Random().Next(0, contGoodList.Count)];
                 }
                 else
                 {
@@ -395,13 +394,13 @@ namespace System.Fire.Container
                         }
                     }
 
-                    return contGoodList[new Random().Next(0, contGoodList.Count - 1)];
+                    return contGoodList[new Random().Next(0, contGoodList.Count)];
                 }
             }
         }
         /// <summary>
         /// Growth order: first a group with fewer than 10 containers, then one with fewer than 20,
-        /// then a new group while there are fewer than 256, then groups below limits rising from 32
+        /// then a new group while there are fewer than 255, then groups below limits rising from 32
         /// to 240 in steps of 16. Each step adds four containers with consecutive ids in that
         /// group's folder.
         /// </summary>
@@ -444,8 +443,8 @@ namespace System.Fire.Container
                         }
                 }
             }
-            // Group ids must fit in one byte, so at most 256 groups exist.
-            if ((!newMade) && (_container.Count < 256))
+            // container.cli stores the group count in one byte, so at most 255 groups exist.
+            if ((!newMade) && (_container.Count < 255))
             {
                 // Neue Gruppe
                 int grpNum = _container.Count;
@@ -464,7 +463,7 @@ namespace System.Fire.Container
                 // Weniger wie x Container? (in 16er schritten)
                 for (int containerSize = 32; containerSize < 256; containerSize += 16)
                 {
-                    for (int i = 0, e = 256; (i < e) && (!newMade); i++)
+                    for (int i = 0, e = _container.Count; (i < e) && (!newMade); i++)
                     {
                         int grpNum = (byte)_container[i].Count;
                         if (!newMade)
@@ -488,11 +487,12 @@ namespace System.Fire.Container
 
         #region Stockwerk-Gruppe erzeugen
         /// <summary>
-        /// This returns -1 once 256 groups exist, since group ids must fit in one byte.
+        /// This returns -1 once 255 groups exist, since container.cli stores their count in one
+        /// byte.
         /// </summary>
         public int CreateGroup()
         {
-            if (_container.Count == 256)
+            if (_container.Count == 255)
                 return -1;
             else
             {
@@ -508,7 +508,7 @@ namespace System.Fire.Container
         /// </summary>
         public int CreateGroup(int size)
         {
-            if (_container.Count == 256)
+            if (_container.Count == 255)
                 return -1;
             else
             {
@@ -1107,14 +1107,18 @@ namespace System.Fire.Container
             }
             set
             {
-                // The current store is saved and its files are closed before the new path is
-                // loaded.
+                // The current store is saved and its files and containers are closed before the
+                // new path is loaded.
                 if (value != Path)
                 {
                     Save();
 
                     ChunkFile.Close();
                     InfoFile.Close();
+                    foreach (List<Container> group in _container)
+                        foreach (Container c in group)
+                            c.Close();
+                    _container.Clear();
 
                     Load(value);
                 }
@@ -1134,11 +1138,11 @@ namespace System.Fire.Container
             {
                 ulong possbileFileSize = 0;
                 int num = 0;
-                // Each group that does not exist yet counts as 256 possible containers, and each
-                // existing group adds its missing containers up to 256. Unused slots are counted
-                // at the largest chunk size, existing containers at their own chunk size. One
-                // group of four containers gives 255 * 256 + 252 = 65532 unused slots.
-                num += ((256 - _container.Count) * 256);
+                // Each of the up to 255 groups that does not exist yet counts as 256 possible
+                // containers, and each existing group adds its missing containers up to 256. Unused
+                // slots are counted at the largest chunk size, existing containers at their own
+                // chunk size. One group of four containers gives 254 * 256 + 252 = 65276 unused slots.
+                num += ((255 - _container.Count) * 256);
 
                 for (int i = 0; i < _container.Count; i++)
                 {
