@@ -70,12 +70,13 @@ public class FilePackTests : IDisposable
             new CreateSetting(false, false, true, true, true, false, ""),
             new CreateSetting(true, true, true, true, false, true, Password),
             new CreateSetting(false, true, true, false, true, false, ""),
+            new CreateSetting("geheim, nicht Base64!"), new CreateSetting(true, true, false, false, true, false, ""),
         };
         for (int s = 0; s < settings.Length; s++)
         {
             string file = Pack(settings[s], s + ".bfp");
-            Assert.Equal(settings[s].UsePassword, FilePack.IsPasswordProtectedFile(file));
-            using (var pack = new FilePack(file, settings[s].UsePassword ? Password : ""))
+            Assert.Equal(settings[s].Password != "", FilePack.IsPasswordProtectedFile(file));
+            using (var pack = new FilePack(file, settings[s].Password))
             {
                 Assert.Equal(settings[s].DataGZip, pack.Settings.HasFlag(eSet.Data_GZip));
                 Assert.Equal(settings[s].LockExport, pack.Settings.HasFlag(eSet.ExportLocked));
@@ -181,7 +182,16 @@ public class FilePackTests : IDisposable
     public void WhatIsNotAReadablePackIsRefusedWithItsOwnException()
     {
         string packed = Pack(new CreateSetting(Password));
-        Assert.Equal("Exception_PassCheckSum", Assert.ThrowsAny<Exception_FilePackBase>(() => new FilePack(packed, "b3RoZXI=")).GetType().Name);
+        var culture = System.Threading.Thread.CurrentThread.CurrentCulture;
+        System.Threading.Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("en-US");
+        try
+        {
+            var wrong = Assert.ThrowsAny<Exception_FilePackBase>(() => new FilePack(packed, "b3RoZXI="));
+            Assert.Equal("Exception_PassCheckSum", wrong.GetType().Name);
+            Assert.Equal("Passwort failed (Check 24bit).", wrong.Message);
+            Assert.Equal("Archive already exists.", Assert.Throws<Exception_ArchiveExists>(() => Pack(new CreateSetting(Password))).Message);
+        }
+        finally { System.Threading.Thread.CurrentThread.CurrentCulture = culture; }
         string small = Path.Combine(root, "small.bfp"), foreign = Path.Combine(root, "foreign.bfp"), future = Path.Combine(root, "future.bfp");
         File.WriteAllBytes(small, FilePack.Signature);
         File.WriteAllBytes(foreign, new byte[40]);
@@ -223,6 +233,8 @@ public class FilePackTests : IDisposable
             File.WriteAllText(Path.Combine(beside, "readme"), "changed");
             pack.exportToDirectory(beside, true);
             Assert.Equal(Source("readme.txt"), File.ReadAllBytes(Path.Combine(beside, "readme")));
+            pack.exportToDirectory(Path.Combine(root, "fresh"), true);
+            Assert.Equal(Source(Path.Combine("sub", "notes.log")), File.ReadAllBytes(Path.Combine(root, "fresh", "sub", "notes")));
         }
         using (var locked = new FilePack(Pack(new CreateSetting(false, false, false, false, true, true, ""), "locked.bfp")))
             Assert.Equal("Exception_ExportLocked", Assert.ThrowsAny<Exception_FilePackBase>(() => locked.exportToDirectory(beside, true)).GetType().Name);

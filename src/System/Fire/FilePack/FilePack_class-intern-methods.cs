@@ -40,7 +40,7 @@ namespace System.Fire.FilePack
                     _stream.Close();
                     _streamBase.Close();
                     _streamBase.Dispose();
-                    throw new Exception.Exception_Filesize(_filePath, fileLength);
+                    throw new Exception.Exception_Filesize(FilePath, fileLength);
                 }
                 byte[] b = _stream.ReadBytes(10);
                 if (checkSignature(b))
@@ -61,11 +61,15 @@ namespace System.Fire.FilePack
                             _stream.Close();
                             _streamBase.Close();
                             _streamBase.Dispose();
-                            throw new Exception.Exception_UnsportVersion(_filePath, fileLength, (Byte)SignatureVersion);
+                            throw new Exception.Exception_UnsportVersion(FilePath, fileLength, (Byte)SignatureVersion);
                     }
                 }
                 else
-                    throw new Exception.Exception_Signature(_filePath, _streamBase.Length);
+                {
+                    long fileLength = _streamBase.Length;
+                    _stream.Close();
+                    throw new Exception.Exception_Signature(_filePath, fileLength);
+                }
             }
             else
                 throw new FileNotFoundException("Datei konnte nicht gefunden werden" + Environment.NewLine + FilePath, FilePath);
@@ -89,7 +93,7 @@ namespace System.Fire.FilePack
                 _stream.Close();
                 _streamBase.Close();
                 _streamBase.Dispose();
-                throw new Exception.Exception_Filesize(_filePath, fileLength);
+                throw new Exception.Exception_Filesize(Stream.Name, fileLength);
             }
             byte[] b = _stream.ReadBytes(10);
             if (checkSignature(b))
@@ -109,11 +113,15 @@ namespace System.Fire.FilePack
                         _stream.Close();
                         _streamBase.Close();
                         _streamBase.Dispose();
-                        throw new Exception.Exception_UnsportVersion(_filePath, fileLength, (Byte)SignatureVersion);
+                        throw new Exception.Exception_UnsportVersion(Stream.Name, fileLength, (Byte)SignatureVersion);
                 }
             }
             else
-                throw new Exception.Exception_Signature(_filePath, _streamBase.Length);
+            {
+                long fileLength = _streamBase.Length;
+                _stream.Close();
+                throw new Exception.Exception_Signature(_filePath, fileLength);
+            }
         }
 
         private void createVersion1()
@@ -219,10 +227,11 @@ namespace System.Fire.FilePack
 
                 TotalSum = TotalSum % 200 + 25;
 
-                if (TotalSum != CheckByte1)
+                if (TotalSum != CheckByte1 || pwByteArray.Length == 0)
                     throw new Exception.Exception_PassCheckSum(_filePath, _streamBase.Length, (Byte)SignatureVersion, CheckByte1, TotalSum, 1);
                 TotalSum = TotalSum + pwByteArray.Length % 5 + pwByteArray[0] % 200;
-                if (TotalSum != CheckByte2)
+                // The second sum can pass 255; its check byte holds it modulo 256.
+                if (TotalSum % 256 != CheckByte2)
                     throw new Exception.Exception_PassCheckSum(_filePath, _streamBase.Length, (Byte)SignatureVersion, CheckByte2, TotalSum, 2);
 
                 SpecialSum = (SpecialSum + pwByteArray[pwByteArray.Length - 1]) % 50 +
@@ -254,13 +263,22 @@ namespace System.Fire.FilePack
 
 	        TotalSum = TotalSum + pwByteArray.Length%5 + pwByteArray[0]%200;
 
-            S.Write(Convert.ToByte(TotalSum));
+            S.Write(Convert.ToByte(TotalSum % 256));
 
 	        SpecialSum = (SpecialSum + pwByteArray[pwByteArray.Length - 1])%50 +
 		        (SpecialSum + pwByteArray[pwByteArray.Length - 1])%47 +
 		        (SpecialSum + pwByteArray[pwByteArray.Length - 1])%127 + 30;
 		
 	        S.Write(Convert.ToByte(SpecialSum));
+        }
+
+        /// <summary>
+        /// The bytes a password adds: those it stands for when it is Base64, else its UTF-8 bytes.
+        /// </summary>
+        private static byte[] passwordBytes(string Password)
+        {
+            try { return Convert.FromBase64String(Password); }
+            catch (FormatException) { return Encoding.UTF8.GetBytes(Password); }
         }
 
         private static Byte[] Encode(Byte[] b, string Password = "")
@@ -276,7 +294,7 @@ namespace System.Fire.FilePack
             }
             else
             {
-                byte[] bxArr = Convert.FromBase64String(Password);
+                byte[] bxArr = passwordBytes(Password);
                 int j = bxArr.Length;
                 for (int i = 0; i < b.Length; i++)
                 {
@@ -299,7 +317,7 @@ namespace System.Fire.FilePack
             }
             else
             {
-                byte[] bxArr = Convert.FromBase64String(Password);
+                byte[] bxArr = passwordBytes(Password);
                 int j =bxArr.Length;
                 for (int i = 0; i < b.Length; i++)
                 {
@@ -540,6 +558,7 @@ namespace System.Fire.FilePack
                         continue;
                     }
                     this.Cons("Export Data '" + K.Keyword + (!String.IsNullOrEmpty(ftype) ? "." + ftype : "") + "' (" + K.Length.ToString("#,##0") + " Bytes)");
+                    Directory.CreateDirectory(Path.GetDirectoryName(dest));
                     if (File.Exists(dest) & Overwrite)
                     {
                         File.Delete(dest);
@@ -719,7 +738,8 @@ namespace System.Fire.FilePack
             if (Settings.Crypt) settings = settings | FilePackElements.eSet.Crypt;
             if (Settings.LockExport) settings = settings | FilePackElements.eSet.ExportLocked;
             if (Settings.TextGZip) settings = settings | FilePackElements.eSet.Text_GZip;
-            if (Settings.UsePassword) settings = settings | FilePackElements.eSet.UsePassword;
+            // The check bytes need a password, so without one the pack is not marked as protected.
+            if (Settings.UsePassword & !String.IsNullOrEmpty(Settings.Password)) settings = settings | FilePackElements.eSet.UsePassword;
             if (Settings.Extantions) settings = settings | FilePackElements.eSet.Extantions;
 
             FilePack.Cons("Create archive '" + BasePath.Name + "' using password: " + (!String.IsNullOrEmpty(Settings.Password) & Settings.UsePassword ? "Yes" : "No"), bCons);

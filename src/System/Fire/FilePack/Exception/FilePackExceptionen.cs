@@ -13,6 +13,11 @@ namespace System.Fire.FilePack.Exception
         {
         }
 
+        /// <summary>
+        /// The text for the key the exception was made with, in the current culture's language.
+        /// </summary>
+        public override string Message { get { return L(base.Message); } }
+
         protected string L(string TextName)
         {
             CultureInfo Culture = CultureInfo.CurrentCulture;
@@ -127,7 +132,7 @@ namespace System.Fire.FilePack.Exception
     internal class Exception_PassCheckSum : Exception_FilePackBase
     {
         public Exception_PassCheckSum(string File, Int64 fileSize, byte Version, byte PWS, Int64 PWS2, byte SumCheckStep) :
-        base("pass_check", File, fileSize, Version)
+        base("pass_checked", File, fileSize, Version)
         {
             this._pws = PWS;
             this._pws2 = PWS2;

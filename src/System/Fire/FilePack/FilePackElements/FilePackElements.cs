@@ -22,6 +22,7 @@ namespace System.Fire.FilePack.FilePackElements
         public FileExtension(BinaryReader Reader)
         {
             byte Len = (byte)(Reader.ReadByte() - 70);
+            this._Len = Len;
             byte[] bExt = new byte[Len];
             Encoding Enc = Encoding.UTF8;
 
@@ -100,7 +101,7 @@ namespace System.Fire.FilePack.FilePackElements
 
         public Bitmap Picture
         {
-            get { return new Bitmap((Image)new ImageConverter().ConvertFrom(_value)); }
+            get { using (Image image = (Image)new ImageConverter().ConvertFrom(_value)) return new Bitmap(image); }
             set { this._value = (byte[])new ImageConverter().ConvertTo(value, typeof(byte[])); }
         }
 
