@@ -155,15 +155,18 @@ namespace FireNative
                     // of being shown. Otherwise the previous image is disposed only after the new
                     // one is assigned.
                     OnUi(()=>{ if(current!=generation){ qrImage.Dispose(); return; } var previous=qr.Image; qr.Image=qrImage; if(previous!=null)previous.Dispose(); code.Text="КОД  "+Convert.ToString(request["code"]); status.Text="Запрос ожидает подтверждения"; });
-                    api.Watch(id,req=>{ string state=Convert.ToString(req["status"]); OnUi(()=>{
+                    bool final=false;
+                    api.Watch(id,req=>{ string state=Convert.ToString(req["status"]); final=state=="approved"||state=="denied"||state=="expired"||state=="revoked"; OnUi(()=>{
                         if(current!=generation) return;
                         // Approval bumps the generation so later events from the same stream and
                         // any pending retry are ignored after Approved fires.
                         if(state=="viewed")status.Text="Запрос проверяется"; if(state=="approved"){Interlocked.Increment(ref generation);status.Text="Доступ подтверждён"; var e=Approved;if(e!=null)e(api,id);}
                         // Expired or revoked requests are replaced after the retry delay. A denied
-                        // request is not retried.
-                        if(state=="expired"||state=="revoked"){status.Text="Срок запроса истёк. Создаём новый…";Retry(current);} if(state=="denied")status.Text="Запрос отклонён. Закрой приложение.";
+                        // request bumps the generation too, so nothing retries it.
+                        if(state=="expired"||state=="revoked"){status.Text="Срок запроса истёк. Создаём новый…";Retry(current);} if(state=="denied"){Interlocked.Increment(ref generation);status.Text="Запрос отклонён. Закрой приложение.";}
                     }); });
+                    // A stream that ends before a final status is retried like a lost connection.
+                    if(!final) throw new EndOfStreamException("Event stream ended");
                 } catch(Exception) { OnUi(()=>{ if(current==generation){status.Text="Нет связи. Повторяем запрос…"; Retry(current);} }); }
             });
         }

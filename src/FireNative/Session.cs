@@ -250,7 +250,8 @@ namespace FireNative {
             if(keepRecovery) return false;
             if(File.Exists(recovery)) {
                 try { File.Delete(recovery); }
-                catch(IOException) { ScheduleRecoveryRemoval(recovery,vault.DirectoryPath); deletedDirectory=false; }
+                // Windows refuses to delete a running executable with an access-denied error.
+                catch(Exception ex) when(ex is IOException || ex is UnauthorizedAccessException) { ScheduleRecoveryRemoval(recovery,vault.DirectoryPath); deletedDirectory=false; }
             }
             if(deletedDirectory) Directory.Delete(vault.DirectoryPath);
             return deletedDirectory;

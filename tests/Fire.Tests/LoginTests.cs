@@ -1,6 +1,13 @@
 using System;
+using System.Diagnostics;
+using System.Drawing;
+using System.IO;
 using System.Linq;
 using System.Net;
+using System.Net.Security;
+using System.Net.Sockets;
+using System.Security.Cryptography.X509Certificates;
+using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
 using System.Windows.Forms;
@@ -70,6 +77,20 @@ public class LoginTests
     }
 
     [Fact]
+    public void AnEventStreamThatEndsBeforeAFinalStatusIsFollowedByANewRequest()
+    {
+        using (var server = new EndingStreamServer())
+        {
+            var form = new RequestForm("https://service.example:" + server.Port);
+            using (new Window(form))
+            {
+                Window.WaitFor(() => Window.Shows(form, "Нет связи. Повторяем запрос…"));
+                Window.WaitFor(() => server.Requests >= 2);
+            }
+        }
+    }
+
+    [Fact]
     public void WithoutTheServerTheFormSaysSoAndRetries()
     {
         var form = new RequestForm("https://localhost:1");
@@ -119,6 +140,65 @@ sealed class Window : IDisposable
         }
         throw new TimeoutException("Not there in 30 seconds");
     }
+}
+
+/// <summary>
+/// Answers as service.example on a port of its own, with the stand-in's certificate: a request
+/// gets a new id, and its event stream sends "viewed" and then ends.
+/// </summary>
+sealed class EndingStreamServer : IDisposable
+{
+    readonly TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+    readonly X509Certificate2 certificate;
+    public int Requests;
+    public int Port { get { return ((IPEndPoint)listener.LocalEndpoint).Port; } }
+
+    public EndingStreamServer()
+    {
+        string folder = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../../stubs/FireServer/bin"));
+        string pfx = Path.GetTempFileName();
+        using (Process openssl = Process.Start(new ProcessStartInfo("openssl", "pkcs12 -export -in cert.pem -inkey key.pem -passout pass:x -keypbe PBE-SHA1-3DES -certpbe PBE-SHA1-3DES -macalg sha1 -out \"" + pfx + "\"") { WorkingDirectory = folder, UseShellExecute = false }))
+            openssl.WaitForExit();
+        certificate = new X509Certificate2(pfx, "x");
+        File.Delete(pfx);
+        listener.Start();
+        new Thread(Serve) { IsBackground = true }.Start();
+    }
+
+    void Serve()
+    {
+        // Ends when Dispose stops the listener; a connection that fails ends it too.
+        try { ServeEach(); } catch (Exception) { }
+    }
+
+    void ServeEach()
+    {
+        using (var image = new Bitmap(1, 1))
+        using (var png = new MemoryStream())
+        {
+            image.Save(png, System.Drawing.Imaging.ImageFormat.Png);
+            string qr = "data:image/png;base64," + Convert.ToBase64String(png.ToArray());
+            for (;;)
+                using (TcpClient client = listener.AcceptTcpClient())
+                using (var tls = new SslStream(client.GetStream()))
+                {
+                    tls.AuthenticateAsServer(certificate);
+                    var reader = new StreamReader(tls);
+                    string line = reader.ReadLine(), header;
+                    int length = 0;
+                    while (!string.IsNullOrEmpty(header = reader.ReadLine()))
+                        if (header.StartsWith("Content-Length:", StringComparison.OrdinalIgnoreCase)) length = int.Parse(header.Substring(15));
+                    reader.ReadBlock(new char[length], 0, length);
+                    string body = line.StartsWith("POST")
+                        ? "{\"id\":\"" + Guid.NewGuid().ToString("N") + "\",\"code\":\"ABC" + Interlocked.Increment(ref Requests) + "\",\"qr\":\"" + qr + "\"}"
+                        : "data: {\"status\":\"viewed\"}\n\n";
+                    byte[] answer = Encoding.UTF8.GetBytes("HTTP/1.1 200 OK\r\nConnection: close\r\n\r\n" + body);
+                    tls.Write(answer, 0, answer.Length);
+                }
+        }
+    }
+
+    public void Dispose() { listener.Stop(); }
 }
 
 /// <summary>
