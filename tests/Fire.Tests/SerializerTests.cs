@@ -37,6 +37,21 @@ public class SerializerTests
         public string Right;
     }
 
+    public class Extras
+    {
+        public Uri Site;
+        public Regex Pattern;
+        public CultureInfo Culture;
+        public Font Font;
+        public FileAttachment File;
+        public int After;
+    }
+
+    public class Node
+    {
+        public Node Next;
+    }
+
     static Order NewOrder(string note = null)
     {
         var logo = new Bitmap(2, 3);
@@ -172,17 +187,27 @@ public class SerializerTests
         Order order = NewOrder();
         order.Customer = null;
         order.Lines = null;
+        order.Logo = null;
         var withNulls = new MemoryStream();
         Serializer.SerializeObject(withNulls, order);
+        Serializer.SerializeObject(withNulls, new Extras { After = 7 });
         Serializer.SerializeArray(withNulls, new[] { "a", null, "b" });
         withNulls.Position = 0;
         Order orderBack = Serializer.DeserializeObject<Order>(withNulls);
         Assert.Equal("", orderBack.Customer);
         Assert.Empty(orderBack.Lines);
+        Assert.Null(orderBack.Logo);
         Assert.Equal(Plain(order.Pair), Plain(orderBack.Pair));
+        Extras extrasBack = Serializer.DeserializeObject<Extras>(withNulls);
+        Assert.Equal("", extrasBack.Site.OriginalString + extrasBack.Pattern);
+        Assert.Equal(CultureInfo.InvariantCulture, extrasBack.Culture);
+        Assert.NotNull(extrasBack.Font);
+        Assert.Null(extrasBack.File);
+        Assert.Equal(7, extrasBack.After);
         Assert.Equal(new[] { "a", "", "b" }, Serializer.DeserializeArray<string[]>(withNulls));
         Assert.Throws<OverflowException>(() => Serializer.SerializeObject(new MemoryStream(), new string('x', 70000)));
         Assert.Throws<OverflowException>(() => Serializer.SerializeObject(new MemoryStream(), new int[300], ArraySize.bits_8));
+        Assert.Throws<NotSupportedException>(() => Serializer.SerializeObject(new MemoryStream(), new Node()));
 
         var stream = new MemoryStream();
         Serializer.SerializeObject(stream, null);

@@ -25,6 +25,9 @@ namespace System.Fire.Serialize
         protected const ByteOrder DefaultByteOrder = ByteOrder.BigEndian;
         protected const StringEncoding DefaultStringEncoding = StringEncoding.UTF8;
 
+        // The types of the null fields whose empty values are being written on this thread.
+        [ThreadStatic] private static HashSet<Type> emptyFieldTypes;
+
         protected static void echange<T>(ref T n1, ref T n2) { T tmp = n1; n1 = n2; n2 = tmp; }
 
         protected static void ChangeEndian(byte[] n, int startIndex, int length)
@@ -539,7 +542,13 @@ namespace System.Fire.Serialize
                         if ((field.IsPublic || field.IsAssembly) && !field.IsStatic && field.GetCustomAttribute(typeof(SerializeIgnore)) == null)
                         {
                             Debug.WriteLine("- " + field.Name + " [" + (field.IsPublic ? "Y" : "N") + (field.IsAssembly ? "Y" : "N") + (field.IsStatic ? "Y" : "N") + "]");
-                            SerializeObject(str, field.GetValue(o) ?? createEmptyObject(field.FieldType), size, encode);
+                            var value = field.GetValue(o);
+                            // The empty value written for a null field must not need an empty value of
+                            // the same type again, as a node with a null field of its own type would.
+                            if (value == null && !(emptyFieldTypes ?? (emptyFieldTypes = new HashSet<Type>())).Add(field.FieldType))
+                                throw new NotSupportedException("A null field of type " + field.FieldType + " has no empty value that ends.");
+                            try { SerializeObject(str, value ?? createEmptyObject(field.FieldType), size, encode); }
+                            finally { if (value == null) emptyFieldTypes.Remove(field.FieldType); }
                         }
 
                     return;
@@ -951,7 +960,9 @@ namespace System.Fire.Serialize
             else if (typeof(Image).IsAssignableFrom(T))
             {
                 // Image.FromStream receives the MemoryStream as returned, positioned at its start.
-                return Image.FromStream(DeserializeObject<MemoryStream>(str, size, encode));
+                // An empty stream was written for a null image.
+                MemoryStream imgStr = DeserializeObject<MemoryStream>(str, size, encode);
+                return imgStr.Length == 0 ? null : Image.FromStream(imgStr);
             }
 
             // Standart Deserializer: Version
@@ -1570,6 +1581,13 @@ namespace System.Fire.Serialize
             TypeInfo Ty = T.GetTypeInfo();
             // A string has no parameterless constructor; its empty value is "".
             if (T == typeof(string)) return "";
+            // These have no public parameterless constructor; each gets a value its reader takes back.
+            if (T == typeof(Uri)) return new Uri("", UriKind.RelativeOrAbsolute);
+            if (T == typeof(Regex)) return new Regex("");
+            if (T == typeof(CultureInfo)) return CultureInfo.InvariantCulture;
+            if (T == typeof(Font)) return SystemFonts.DefaultFont;
+            // An image is stored as its PNG stream; an empty stream is read back as no image.
+            if (typeof(Image).IsAssignableFrom(T)) return new MemoryStream();
             if (Ty.IsArray)
             {
                 // Array types have no parameterless constructor, so a length of 0 is passed to
@@ -1579,7 +1597,8 @@ namespace System.Fire.Serialize
             }
             else
             {
-                Object defaultVal = Activator.CreateInstance(Ty);
+                // A non-public constructor is taken too, as FileAttachment's.
+                Object defaultVal = Activator.CreateInstance(Ty, true);
                 return defaultVal;
             }
         }

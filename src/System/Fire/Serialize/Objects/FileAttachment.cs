@@ -223,7 +223,7 @@ namespace System.Fire.Serialize.Objects
             {
                 Serializer.SerializeObject(str, (object)_stream, size, encode);
             }
-            else if (System.IO.File.Exists(_fi.FullName))
+            else if (_fi != null && System.IO.File.Exists(_fi.FullName))
             {
                 FileStream fs = new FileStream(_fi.FullName, FileMode.Open, FileAccess.Read);
                 // The length is written as uint, so a file of 4 GiB or more gets a truncated
@@ -241,8 +241,14 @@ namespace System.Fire.Serialize.Objects
                 Serializer.SerializeObject(str, (object)(uint)0, size, encode);
         }
 
+        /// <summary>
+        /// An attachment without a file; the Serializer writes one for a null field, with an empty
+        /// name and path, and FromDataStream reads that back as null.
+        /// </summary>
         private FileAttachment()
         {
+            _name = "";
+            _fullName = "";
         }
 
         /// <summary>
@@ -259,9 +265,9 @@ namespace System.Fire.Serialize.Objects
             a._size = Serializer.DeserializeObject<long>(str, size, encode);
             // The FileInfo points at the stored path, which need not exist on this machine; the
             // content comes from the stream.
-            a._fi = new FileInfo(a._fullName);
+            a._fi = a._fullName.Length == 0 ? null : new FileInfo(a._fullName);
             a._stream = Serializer.DeserializeObject<MemoryStream>(str, size, encode);
-            return a;
+            return a._fi == null ? null : a;
         }
     }
 }
