@@ -13,7 +13,7 @@ using System.Threading;
 using Xunit;
 
 /// <summary>
-/// L4: files and objects in a ContainerList, the same out, after Save and reopening. A store holds
+/// Files and objects in a ContainerList, the same out, after Save and reopening. A store holds
 /// its files while it lives, so it is reopened once the first instance has been collected: that
 /// instance lives on a thread of its own, where no stale reference on the test thread can keep it.
 /// A store made from an empty path lies in the current directory, which FilePackTests changes too.

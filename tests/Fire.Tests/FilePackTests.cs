@@ -10,7 +10,7 @@ using System.Text;
 using Xunit;
 
 /// <summary>
-/// L3: .bfp packs made from a folder, opened, read, exported and saved.
+/// .bfp packs made from a folder, opened, read, exported and saved.
 /// </summary>
 [Collection("CurrentDirectory")]
 public class FilePackTests : IDisposable

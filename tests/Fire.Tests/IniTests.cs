@@ -6,7 +6,7 @@ using System.Threading;
 using Xunit;
 
 /// <summary>
-/// L1: settings files read into sections and keys, typed values, and written back.
+/// Settings files read into sections and keys, typed values, and written back.
 /// </summary>
 public class IniTests : IDisposable
 {

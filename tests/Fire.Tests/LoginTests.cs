@@ -15,7 +15,7 @@ using FireNative;
 using Xunit;
 
 /// <summary>
-/// F1 through RequestForm, created as Program.Main creates it, against the server stand-in that
+/// Logging in through RequestForm, created as Program.Main creates it, against the server stand-in that
 /// test.sh starts with a request lifetime of 10 seconds.
 /// </summary>
 public class LoginTests

@@ -13,7 +13,7 @@ using System.Text.RegularExpressions;
 using Xunit;
 
 /// <summary>
-/// L2: SerializeObject then DeserializeObject, SerializeArray then DeserializeArray.
+/// SerializeObject then DeserializeObject, SerializeArray then DeserializeArray.
 /// </summary>
 public class SerializerTests
 {

@@ -6,7 +6,7 @@ using FireNative;
 using Xunit;
 
 /// <summary>
-/// The rules that the session jobs (F2 to F8) rest on, through the program's own classes.
+/// The rules that the session jobs rest on, through the program's own classes.
 /// </summary>
 public class SessionTests
 {
