@@ -231,7 +231,7 @@ namespace System.Fire.FilePack
         /// <param name="ID">Index of the extension</param>
         public FilePackElements.FileExtension Extension(byte ID)
         {
-            byte extT = (byte)((byte)this._settings | 64);
+            byte extT = (byte)((byte)this._settings | (byte)FilePackElements.eSet.Extantions);
             if (extT == (byte)this._settings)
                 return Extensions[ID];
             else
@@ -652,7 +652,7 @@ namespace System.Fire.FilePack
         /// <param name="Type">Describes the content of the file</param>
         public FilePackElements.FPComment addComment(String Text, FilePack.TextCommentType Type)
         {
-            Array.Resize(ref _comments, (int)this._commentCount + 1);
+            Array.Resize(ref _comments, this._commentCount + 1);
             _comments[this._commentCount] = new FilePackElements.FPComment();
             _comments[this._commentCount].Type = (FilePackElements.FPCommentType)Type;
             _comments[this._commentCount].Caption = Text;
@@ -667,7 +667,7 @@ namespace System.Fire.FilePack
         /// <param name="Text">Can be a normal text</param>
         public FilePackElements.FPComment addComment(UInt16 FileID, String Text)
         {
-            Array.Resize(ref _comments, (int)this._commentCount + 1);
+            Array.Resize(ref _comments, this._commentCount + 1);
             _comments[this._commentCount] = new FilePackElements.FPComment();
             _comments[this._commentCount].Type = FilePackElements.FPCommentType.FileComment;
             _comments[this._commentCount].Caption = Text;
@@ -682,7 +682,7 @@ namespace System.Fire.FilePack
         /// <param name="Img">Puts it in a file as image</param>
         public FilePackElements.FPComment addComment(Bitmap Img)
         {
-            Array.Resize(ref _comments, (int)this._commentCount + 1);
+            Array.Resize(ref _comments, this._commentCount + 1);
             _comments[this._commentCount] = new FilePackElements.FPComment();
             _comments[this._commentCount].Type = FilePackElements.FPCommentType.Image;
             _comments[this._commentCount].Picture = Img;
@@ -697,7 +697,7 @@ namespace System.Fire.FilePack
         /// <param name="Img">Puts it in a file as image</param>
         public FilePackElements.FPComment addComment(UInt16 FileID, Bitmap Img)
         {
-            Array.Resize(ref _comments, (int)this._commentCount + 1);
+            Array.Resize(ref _comments, this._commentCount + 1);
             _comments[this._commentCount] = new FilePackElements.FPComment();
             _comments[this._commentCount].Type = FilePackElements.FPCommentType.FileImage;
             _comments[this._commentCount].Picture = Img;
@@ -712,7 +712,7 @@ namespace System.Fire.FilePack
         /// <param name="Ico">Puts it in a file as icon</param>
         public FilePackElements.FPComment addComment(Icon Ico)
         {
-            Array.Resize(ref _comments, (int)this._commentCount + 1);
+            Array.Resize(ref _comments, this._commentCount + 1);
             _comments[this._commentCount] = new FilePackElements.FPComment();
             _comments[this._commentCount].Type = FilePackElements.FPCommentType.Icon;
             _comments[this._commentCount].Icon = Ico;
@@ -727,7 +727,7 @@ namespace System.Fire.FilePack
         /// <param name="Ico">Puts it in a file as icon</param>
         public FilePackElements.FPComment addComment(UInt16 FileID, Icon Ico)
         {
-            Array.Resize(ref _comments, (int)this._commentCount + 1);
+            Array.Resize(ref _comments, this._commentCount + 1);
             _comments[this._commentCount] = new FilePackElements.FPComment();
             _comments[this._commentCount].Type = FilePackElements.FPCommentType.FileIcon;
             _comments[this._commentCount].Icon = Ico;

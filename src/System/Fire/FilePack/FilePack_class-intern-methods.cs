@@ -210,7 +210,7 @@ namespace System.Fire.FilePack
 
         private bool checkPW1()
         {
-            if ((byte)((byte)_settings | 1) == (byte)_settings)
+            if ((byte)((byte)_settings | (byte)FilePackElements.eSet.UsePassword) == (byte)_settings)
             {
                 long TotalSum = 0; int SpecialSum = 0;
 
@@ -447,7 +447,7 @@ namespace System.Fire.FilePack
         /// <param name="b">Position (An integer value)</param>
         private static Char Chr(int b)
         {
-            return (Char)Convert.ToChar(b);
+            return Convert.ToChar(b);
         }
 
         /// <summary>
@@ -455,12 +455,12 @@ namespace System.Fire.FilePack
         /// </summary>
         private static Char Chr(Byte b)
         {
-            return (Char)Convert.ToChar(b);
+            return Convert.ToChar(b);
         }
 
         private static Byte Asc(Char c)
         {
-            return (byte)Convert.ToByte(c);
+            return Convert.ToByte(c);
         }
 
         /// <summary>
@@ -507,7 +507,7 @@ namespace System.Fire.FilePack
 
         public void exportToDirectory(string Dir)
         {
-            if ((byte)((byte)_settings | 32) != (byte)_settings)
+            if ((byte)((byte)_settings | (byte)FilePackElements.eSet.ExportLocked) != (byte)_settings)
             {
                 if (!Directory.Exists(Dir)) Directory.CreateDirectory(Dir);
 
@@ -544,7 +544,7 @@ namespace System.Fire.FilePack
 
         public void exportToDirectory(string Dir, bool Overwrite)
         {
-            if ((byte)((byte)_settings | 32) != (byte)_settings)
+            if ((byte)((byte)_settings | (byte)FilePackElements.eSet.ExportLocked) != (byte)_settings)
             {
                 if (!Directory.Exists(Dir)) Directory.CreateDirectory(Dir);
 
@@ -828,11 +828,11 @@ namespace System.Fire.FilePack
                         File.WriteAllBytes(fileinfos[iinfo].Temp, fBuffer);
 
 
-                        byte[] numArr1 = BitConverter.GetBytes(Convert.ToInt64(fileinfos[iinfo].FileSize));
-                        byte[] numArr = enc.GetBytes(fileinfos[iinfo].Name);
+                        byte[] sizeBytes = BitConverter.GetBytes(Convert.ToInt64(fileinfos[iinfo].FileSize));
+                        byte[] nameBytes = enc.GetBytes(fileinfos[iinfo].Name);
 
                         fS.WriteByte((byte)(enc.GetBytes(fileinfos[iinfo].Name).Length));
-                        W.Write(numArr1);
+                        W.Write(sizeBytes);
                         fS.WriteByte(Convert.ToByte(fileinfos[iinfo].Type));
                         if (Settings.Extantions)
                         {
@@ -840,9 +840,9 @@ namespace System.Fire.FilePack
                         }
                         else
                         {
-                            fS.WriteByte(Convert.ToByte((byte)0));
+                            fS.WriteByte(0);
                         }
-                        W.Write(numArr);
+                        W.Write(nameBytes);
                         iinfo++;
                     }
                 }
@@ -889,7 +889,7 @@ namespace System.Fire.FilePack
             BinaryWriter W = new BinaryWriter(fS);
             System.Text.Encoding enc = System.Text.Encoding.UTF8;
 
-            bool passW = ((byte)((byte)this._settings | 1) == (byte)this._settings) && _Password != "";
+            bool passW = ((byte)((byte)this._settings | (byte)FilePackElements.eSet.UsePassword) == (byte)this._settings) && _Password != "";
             bool dataCrypt = ((this._settings | FilePackElements.eSet.Crypt) == this._settings) ;
             bool extantions = ((this._settings | FilePackElements.eSet.Extantions) == this._settings);
             
@@ -979,11 +979,11 @@ namespace System.Fire.FilePack
                         fileinfos[iinfo].FileSize = fBuffer.Length;
                         File.WriteAllBytes(fileinfos[iinfo].Temp, fBuffer);
 
-                        byte[] numArr1 = BitConverter.GetBytes(Convert.ToInt64(fileinfos[iinfo].FileSize));
-                        byte[] numArr = enc.GetBytes(fileinfos[iinfo].Name);
+                        byte[] sizeBytes = BitConverter.GetBytes(Convert.ToInt64(fileinfos[iinfo].FileSize));
+                        byte[] nameBytes = enc.GetBytes(fileinfos[iinfo].Name);
 
                         fS.WriteByte((byte)(enc.GetBytes(fileinfos[iinfo].Name).Length));
-                        W.Write(numArr1);
+                        W.Write(sizeBytes);
                         fS.WriteByte(Convert.ToByte(fileinfos[iinfo].Type));
                         if (extantions)
                         {
@@ -991,9 +991,9 @@ namespace System.Fire.FilePack
                         }
                         else
                         {
-                            fS.WriteByte(Convert.ToByte((byte)0));
+                            fS.WriteByte(0);
                         }
-                        W.Write(numArr);
+                        W.Write(nameBytes);
                         iinfo++;
                     }
                 }
@@ -1096,7 +1096,7 @@ namespace System.Fire.FilePack
         {
             System.IO.FileSystemInfo[] fsyslist = new System.IO.DirectoryInfo(sPath).GetFileSystemInfos();
             foreach (System.IO.FileSystemInfo f in fsyslist)
-                if (sFiles.Length < 32767)
+                if (sFiles.Length < FileLimit)
                     if (f is System.IO.DirectoryInfo)
                         getFileList(f.FullName + System.IO.Path.DirectorySeparatorChar, ref sFiles);
                     else
@@ -1168,7 +1168,7 @@ namespace System.Fire.FilePack
                 for (int j = 0; j <= 7; j++)
                 {
                     if (b.Length > (i * 8) + j)
-                        if (b[(i * 8) + j]) bytes[i] = (byte)((byte)bytes[i] | ((byte)Math.Pow(2, j)));
+                        if (b[(i * 8) + j]) bytes[i] = (byte)(bytes[i] | ((byte)Math.Pow(2, j)));
                 }
             }
             return bytes;
@@ -1176,7 +1176,7 @@ namespace System.Fire.FilePack
 
         private static bool[] bytesToBits(byte[] b)
         {
-            bool[] bits = new bool[(int)b.Length * 8];
+            bool[] bits = new bool[b.Length * 8];
             for (int i = 0; i < b.Length; i++)
             {
                 for (int j = 0; j <= 7; j++)
@@ -1245,12 +1245,12 @@ namespace System.Fire.FilePack
                     return false;
                 }
 
-                BinaryReader W = new BinaryReader(S);
-                byte[] b = W.ReadBytes(10);
+                BinaryReader reader = new BinaryReader(S);
+                byte[] b = reader.ReadBytes(10);
                 if (checkSignature(b))
                 {
-                    FilePackElements.eVersion Vers = (FilePackElements.eVersion)W.ReadByte();
-                    W.Close();
+                    FilePackElements.eVersion Vers = (FilePackElements.eVersion)reader.ReadByte();
+                    reader.Close();
                     S.Close();
                     S.Dispose();
                     switch (Vers)
@@ -1263,7 +1263,7 @@ namespace System.Fire.FilePack
                 }
                 else
                 {
-                    W.Close();
+                    reader.Close();
                     S.Close();
                     S.Dispose();
                     return false;
@@ -1292,19 +1292,19 @@ namespace System.Fire.FilePack
                     return FilePackElements.eVersion.Unsuported;
                 }
 
-                BinaryReader W = new BinaryReader(S);
-                byte[] b = W.ReadBytes(10);
+                BinaryReader reader = new BinaryReader(S);
+                byte[] b = reader.ReadBytes(10);
                 if (checkSignature(b))
                 {
-                    FilePackElements.eVersion Vers = (FilePackElements.eVersion)W.ReadByte();
-                    W.Close();
+                    FilePackElements.eVersion Vers = (FilePackElements.eVersion)reader.ReadByte();
+                    reader.Close();
                     S.Close();
                     S.Dispose();
                     return Vers;
                 }
                 else
                 {
-                    W.Close();
+                    reader.Close();
                     S.Close();
                     S.Dispose();
                     return FilePackElements.eVersion.Unsuported;
@@ -1333,21 +1333,21 @@ namespace System.Fire.FilePack
                     return false;
                 }
 
-                BinaryReader W = new BinaryReader(S);
-                byte[] b = W.ReadBytes(10);
+                BinaryReader reader = new BinaryReader(S);
+                byte[] b = reader.ReadBytes(10);
                 if (checkSignature(b))
                 {
-                    W.ReadByte();
-                    FilePackElements.eSet set = (FilePackElements.eSet)W.ReadByte();
-                    byte pwdCheck = (byte)((byte)set | 1);
-                    W.Close();
+                    reader.ReadByte();
+                    FilePackElements.eSet set = (FilePackElements.eSet)reader.ReadByte();
+                    byte pwdCheck = (byte)((byte)set | (byte)FilePackElements.eSet.UsePassword);
+                    reader.Close();
                     S.Close();
                     S.Dispose();
                     return (pwdCheck == (byte)set);
                 }
                 else
                 {
-                    W.Close();
+                    reader.Close();
                     S.Close();
                     S.Dispose();
                     return false;

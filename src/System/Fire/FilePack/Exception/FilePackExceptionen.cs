@@ -43,15 +43,15 @@ namespace System.Fire.FilePack.Exception
                         case "wrong_version":
                             return "Version wird nicht unterstützt.";
                         case "maxfilecount":
-                            return "Es können maximal " + (UInt16)32767 + " Dateien je Achriv importiert werden.";
+                            return "Es können maximal " + FilePack.FileLimit + " Dateien je Achriv importiert werden.";
                         case "directory_empty":
                             return "Das zu archivierende Verzeichnis enthällt keine Dateien die archiviert werden könnten.";
                         case "commentimagesize":
                             return "Die Bildgröße des Kommentar-Bildes ist zu groß. Die Maximale Auflösung beträgt 128 x 128 Pixel.";
                         case "maxcommentlength":
-                            return "Die maximale Datengröße des Kommentarfeldes von " + (UInt16)65535 + " wurde überschritten.";
+                            return "Die maximale Datengröße des Kommentarfeldes von " + UInt16.MaxValue + " wurde überschritten.";
                         case "maxcommentcount":
-                            return "Die maximale Anzahl an Kommentarfeldern von " + (byte)100 + " wurde überschritten.";
+                            return "Die maximale Anzahl an Kommentarfeldern von " + FilePack.MaxCommentCount + " wurde überschritten.";
 
                         default:
                             return TextName;
@@ -73,15 +73,15 @@ namespace System.Fire.FilePack.Exception
                         case "wrong_version":
                             return "Version is not suported.";
                         case "maxfilecount":
-                            return "There can be maximal " + (UInt16)32767 + " Files per archive imported.";
+                            return "There can be maximal " + FilePack.FileLimit + " Files per archive imported.";
                         case "directory_empty":
                             return "The directory contains no files that can be archived.";
                         case "commentimagesize":
                             return "The comment-image size of the image is too large. The maximum resolution is 128 x 128 pixels.";
                         case "maxcommentlength":
-                            return "The maximum data size of the comment field of " + (UInt16)65535 + " was exceeded.";
+                            return "The maximum data size of the comment field of " + UInt16.MaxValue + " was exceeded.";
                         case "maxcommentcount":
-                            return "The maximum comment field count of " + (byte)100 + " was exceeded.";
+                            return "The maximum comment field count of " + FilePack.MaxCommentCount + " was exceeded.";
 
                         default:
                             return TextName;
@@ -220,7 +220,7 @@ namespace System.Fire.FilePack.Exception
     {
         public Exception_MaxFilecount() : base("maxfilecount") { }
 
-        public UInt16 MaxFileCount { get { return 32767; } }
+        public UInt16 MaxFileCount { get { return FilePack.FileLimit; } }
     }
     #endregion
 }
