@@ -83,8 +83,8 @@ namespace System.Fire.Container
                         byte[] signature_byte = br.ReadBytes(4);
                         if (signature_byte[0] == 0x46 && signature_byte[1] == 0x49 && signature_byte[2] == 0x52 && signature_byte[3] == 0x45)
                         {
-                            UInt16 Version = br.ReadUInt16();
-                            hasLoad = this.LoadVersion(br, Version);
+                            UInt16 version = br.ReadUInt16();
+                            hasLoad = this.LoadVersion(br, version);
                         }
                         this.bInUse = false;
                         return hasLoad;
@@ -92,7 +92,7 @@ namespace System.Fire.Container
                     else
                     {
                         this._bw.Write(new byte[] { 70, 73, 82, 69 });
-                        this._bw.Write((ushort)257);
+                        this._bw.Write(Version);
                         this._bw.Write(this._chunkSize);
                         this._offset = this._s.Position;
                         hasLoad = true;
@@ -110,7 +110,7 @@ namespace System.Fire.Container
         {
             switch (version)
             {
-                case 257:
+                case Version:
                     return this.LoadVersion_0101(br);
             }
             return false;
@@ -129,7 +129,7 @@ namespace System.Fire.Container
         public byte[] GetChunk( UInt16 pos )
         {
             byte[] Chunk = new byte[_chunkSize];
-            this._s.Position = ((Int64)pos * (Int64)_chunkSize) + _offset;
+            this._s.Position = ((Int64)pos * _chunkSize) + _offset;
             this._s.Read( Chunk, 0, Chunk.Length);
 
             return Chunk;

@@ -149,8 +149,7 @@ namespace System.Fire.Container
 
         private byte[] GenerateKey()
         {
-            int KeyLen = 32768;
-            Byte[] Key = new Byte[KeyLen];
+            Byte[] Key = new Byte[32768];
             using (RandomNumberGenerator _R = RandomNumberGenerator.Create())
             {
                 _R.GetBytes(Key);
@@ -160,8 +159,7 @@ namespace System.Fire.Container
 
         private byte[] GenerateKey(int size)
         {
-            int KeyLen = size;
-            Byte[] Key = new Byte[KeyLen];
+            Byte[] Key = new Byte[size];
             using (RandomNumberGenerator _R = RandomNumberGenerator.Create())
             {
                 _R.GetBytes(Key);
@@ -182,7 +180,7 @@ namespace System.Fire.Container
                         Byte[] header_byte = br.ReadBytes(4);
                         if (header_byte[0] == 0x43 && header_byte[1] == 0x4B && header_byte[2] == 0x45 && header_byte[3] == 0x59)
                         {
-                            UInt16 Version = br.ReadUInt16();
+                            UInt16 version = br.ReadUInt16();
                             bool bLoad = this.LoadVersion_0101(br);
                             _f.Close();
                             return bLoad;
@@ -226,13 +224,13 @@ namespace System.Fire.Container
         private bool LoadVersion_0101( BinaryReader br )
         {
             this._k = new Dictionary<int, ContainerKey>();
-            int l = br.ReadInt32();
-            for (int c = 0; c < l; c++)
+            int count = br.ReadInt32();
+            for (int c = 0; c < count; c++)
             {
-                int p = br.ReadInt32();
-                int L = br.ReadInt32();
-                byte[] K = br.ReadBytes(L);
-                this._k.Add(p, new ContainerKey(K));
+                int index = br.ReadInt32();
+                int length = br.ReadInt32();
+                byte[] key = br.ReadBytes(length);
+                this._k.Add(index, new ContainerKey(key));
             }
 
             return true;
@@ -240,13 +238,13 @@ namespace System.Fire.Container
 
         private bool SaveVersion_0101( BinaryWriter bw )
         {
-            bw.Write((ushort)this.Version);
-            bw.Write((Int32)this._k.Count());
-            foreach(var var in this._k)
+            bw.Write(this.Version);
+            bw.Write(this._k.Count());
+            foreach(var entry in this._k)
             {
-                bw.Write(var.Key);
-                bw.Write(var.Value.Length);
-                bw.Write(var.Value.Key);
+                bw.Write(entry.Key);
+                bw.Write(entry.Value.Length);
+                bw.Write(entry.Value.Key);
             }
             return true;
         }

@@ -49,7 +49,7 @@ namespace System.Fire.Container
         string _containerName;
         private string _path;
 
-        private ContainerStack[] _stack = new ContainerStack[512];
+        private ContainerStack[] _stack = new ContainerStack[StackSize];
         #endregion
 
         #region Datentyp Initialisieren
@@ -541,11 +541,7 @@ namespace System.Fire.Container
             if (File == null)
                 return default(FileDetails);
 
-            long infoPos = File.FileInfoPos;
-            FileInfoX nfo = ReadFileInfo(infoPos);
-
-            FileDetails detail = new FileDetails(File, nfo);
-            return detail;
+            return new FileDetails(File, ReadFileInfo(File.FileInfoPos));
         }
 
         private int GetContainerLenFromChunk(long pos, int ChunkNum)
@@ -629,7 +625,7 @@ namespace System.Fire.Container
                 ChunkFileW = new BinaryWriter(ChunkFile);
 
                 ChunkFileW.Write(new byte[] { 0x43, 0x6f, 0x43, 0x68 });
-                ChunkFileW.Write((ushort)Version);
+                ChunkFileW.Write(Version);
 
                 ChunkFile_Offset = ChunkFile.Position;
             }
@@ -669,7 +665,7 @@ namespace System.Fire.Container
             BinaryWriter bw = new BinaryWriter(fs);
 
             long writtenBytes = 0;
-            for (int i = 0, e = (int)File.NumChunks; i < e; i++)
+            for (int i = 0, e = File.NumChunks; i < e; i++)
             {
                 byte[] bytes = ReadChunk(File.ChunkPos, i);
 
@@ -703,8 +699,8 @@ namespace System.Fire.Container
             FileInfoX infoX = new FileInfoX();
 
             InfoFile.Position = pos;
-            byte numChunk = InfoFileR.ReadByte();
-            if (numChunk == 1)
+            byte marker = InfoFileR.ReadByte();
+            if (marker == 1)
             {
                 byte len0 = InfoFileR.ReadByte();
                 byte[] name = InfoFileR.ReadBytes(len0);
@@ -729,8 +725,8 @@ namespace System.Fire.Container
         {
             InfoFile.Seek(0, SeekOrigin.End);
             long pos = InfoFile.Position;
-            byte numChunk = 1;
-            InfoFileW.Write(numChunk);
+            byte marker = 1;
+            InfoFileW.Write(marker);
 
             byte[] name = System.Text.Encoding.UTF8.GetBytes(nfo.Name);
             // Each string's length is stored in one byte.
@@ -790,7 +786,7 @@ namespace System.Fire.Container
                 InfoFileW = new BinaryWriter(InfoFile);
 
                 InfoFileW.Write(new byte[] { 0x43, 0x6f, 0x46, 0x49 });
-                InfoFileW.Write((ushort)Version);
+                InfoFileW.Write(Version);
 
                 FileInfo_Offset = InfoFile.Position;
             }
@@ -819,9 +815,7 @@ namespace System.Fire.Container
         }
         public T GetObject<T>(ContainerFile File)
         {
-            Stream strm = GetStream(File);
-
-            return Serializer.DeserializeObject<T>(strm);
+            return Serializer.DeserializeObject<T>(GetStream(File));
         }
 
         public T GetObject<T>(int FileIndex, ArraySize size)
@@ -830,9 +824,7 @@ namespace System.Fire.Container
         }
         public T GetObject<T>(ContainerFile File, ArraySize size)
         {
-            Stream strm = GetStream(File);
-
-            return Serializer.DeserializeObject<T>(strm, size);
+            return Serializer.DeserializeObject<T>(GetStream(File), size);
         }
 
         public T GetObject<T>(int FileIndex, StringEncoding encode)
@@ -841,9 +833,7 @@ namespace System.Fire.Container
         }
         public T GetObject<T>(ContainerFile File, StringEncoding encode)
         {
-            Stream strm = GetStream(File);
-
-            return Serializer.DeserializeObject<T>(strm, encode);
+            return Serializer.DeserializeObject<T>(GetStream(File), encode);
         }
 
         public T GetObject<T>(int FileIndex, ArraySize size, StringEncoding encode)
@@ -852,9 +842,7 @@ namespace System.Fire.Container
         }
         public T GetObject<T>(ContainerFile File, ArraySize size, StringEncoding encode)
         {
-            Stream strm = GetStream(File);
-
-            return Serializer.DeserializeObject<T>(strm, size, encode);
+            return Serializer.DeserializeObject<T>(GetStream(File), size, encode);
         }
         #endregion
 
@@ -955,7 +943,7 @@ namespace System.Fire.Container
             BinaryWriter bw = new BinaryWriter(ms);
 
             long writtenBytes = 0;
-            for (int i = 0, e = (int)File.NumChunks; i < e; i++)
+            for (int i = 0, e = File.NumChunks; i < e; i++)
             {
                 byte[] bytes = ReadChunk(File.ChunkPos, i);
 
@@ -1003,18 +991,15 @@ namespace System.Fire.Container
         }
         public bool ImportFile(DirectoryInfo nfo, string filePattern)
         {
-            bool val = this.ImportFile(nfo.GetFiles(filePattern));
-            return val;
+            return this.ImportFile(nfo.GetFiles(filePattern));
         }
         public bool ImportFile(DirectoryInfo nfo, string filePattern, SearchOption fileSearchOption)
         {
-            bool val = this.ImportFile(nfo.GetFiles(filePattern, fileSearchOption));
-            return val;
+            return this.ImportFile(nfo.GetFiles(filePattern, fileSearchOption));
         }
         public bool ImportFile(DirectoryInfo nfo)
         {
-            bool val = this.ImportFile(nfo.GetFiles());
-            return val;
+            return this.ImportFile(nfo.GetFiles());
         }
         public bool ImportFile(DirectoryInfo[] nfo, string filePattern)
         {
@@ -1136,7 +1121,7 @@ namespace System.Fire.Container
         {
             get
             {
-                ulong possbileFileSize = 0;
+                ulong possibleFileSize = 0;
                 int num = 0;
                 // Each of the up to 255 groups that does not exist yet counts as 256 possible
                 // containers, and each existing group adds its missing containers up to 256. Unused
@@ -1149,12 +1134,12 @@ namespace System.Fire.Container
                     num += (256 - _container[i].Count);
                     for (int u = 0; u < _container[i].Count; u++)
                     {
-                        possbileFileSize += (ulong)_container[i][u].ChunkSize;
+                        possibleFileSize += (ulong)_container[i][u].ChunkSize;
                     }
                 }
                 // The product is computed in ulong: 65532 unused slots of 8388608 bytes overflow
                 // an int.
-                return possbileFileSize + (ulong)num * (ulong)_maxContainerSize;
+                return possibleFileSize + (ulong)num * (ulong)_maxContainerSize;
             }
         }
         public long Size
@@ -1229,7 +1214,7 @@ namespace System.Fire.Container
             byte[] data = new byte[0];
 
             Debug.WriteLine("ReadBytes 1: " + StartPos.ToString() + " | " + Length.ToString() + " | " + targetLen.ToString());
-            for (int i = 0, e = (int)File.NumChunks; i < e; i++)
+            for (int i = 0, e = File.NumChunks; i < e; i++)
             {
                 int ChunkLen = GetContainerLenFromChunk(File.ChunkPos, i);
                 long _targetPos = Math.Max(0, StartPos);
@@ -1375,7 +1360,7 @@ namespace System.Fire.Container
             br.Read(numb, 0, 1);
 
             byte[] c = new byte[numb[0]];
-            br.Read(c, 0, (int)(numb[0]));
+            br.Read(c, 0, numb[0]);
             _containerName = Encoding.ASCII.GetString(c);
 
             byte[] numG = new byte[1];
@@ -1434,7 +1419,7 @@ namespace System.Fire.Container
         /// </summary>
         private bool SaveVersion_0101(BinaryWriter bw)
         {
-            bw.Write((ushort)Version);
+            bw.Write(Version);
 
             if (_containerName == null)
             {
@@ -1458,7 +1443,7 @@ namespace System.Fire.Container
         /// </summary>
         private bool SaveFileVersion_0101(BinaryWriter bw)
         {
-            bw.Write((ushort)Version);
+            bw.Write(Version);
 
             bw.Write(_files.Count);
             for (int i = 0; i < _files.Count; i++)
