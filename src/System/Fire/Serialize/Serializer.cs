@@ -294,7 +294,7 @@ namespace System.Fire.Serialize
                 var memStr = (MemoryStream)o;
                 // Streams longer than UInt32.MaxValue are written as length 0 with no payload,
                 // which the reader restores as an empty stream.
-                if (memStr.Length > (UInt32)0xFFFFFFFF)
+                if (memStr.Length > 0xFFFFFFFF)
                 {
                     SerializeObject(str, (UInt32)0, size, encode);
                 }
@@ -441,7 +441,7 @@ namespace System.Fire.Serialize
                 SerializeObject(str, (Byte)((Font)o).Style, size, encode);
                 SerializeObject(str, ((Font)o).Size, size, encode);
                 SerializeObject(str, (Byte)((Font)o).Unit, size, encode);
-                SerializeObject(str, (String)((Font)o).FontFamily.Name, size, encode);
+                SerializeObject(str, ((Font)o).FontFamily.Name, size, encode);
             }
 
             // Standart Serialiter: Bool
@@ -871,8 +871,8 @@ namespace System.Fire.Serialize
                 }
                 else
                 {
-                    List<byte> _listDataStrLen = new List<byte>();
-                    bool isFirst = true;
+                    List<byte> stringBytes = new List<byte>();
+                    bool reading = true;
                     int len = 1;
                     // Width of one code unit to scan for the terminator. UTF-8 and UTF-7 use 1
                     // byte, Unicode 2 and UTF-32 4. Reading stops at the first unit whose bytes
@@ -881,15 +881,15 @@ namespace System.Fire.Serialize
                     else if (encode == StringEncoding.Asci) len = 1;
                     else if (encode == StringEncoding.Unicode) len = 2;
 
-                    byte[] t1 = new byte[len];
-                    while (isFirst)
+                    byte[] unit = new byte[len];
+                    while (reading)
                     {
                         // End of stream also ends the string, so a missing terminator yields
                         // whatever bytes were read.
-                        if (str.Read(t1, 0, len) <= 0) break;
+                        if (str.Read(unit, 0, len) <= 0) break;
                         bool allZero = true;
                         for (int i = 0; i < len; i++)
-                            if (t1[i] != 0x00)
+                            if (unit[i] != 0x00)
                             {
                                 allZero = false;
                                 break;
@@ -897,18 +897,18 @@ namespace System.Fire.Serialize
 
                         if (!allZero)
                             for (int i = 0; i < len; i++)
-                                _listDataStrLen.Add(t1[i]);
+                                stringBytes.Add(unit[i]);
                         else
                         {
-                            isFirst = false;
+                            reading = false;
                         }
                     }
 
-                    if (encode == StringEncoding.UTF8) result = Encoding.UTF8.GetString(_listDataStrLen.ToArray());
-                    else if (encode == StringEncoding.UTF7) result = Encoding.UTF7.GetString(_listDataStrLen.ToArray());
-                    else if (encode == StringEncoding.UTF32) result = Encoding.UTF32.GetString(_listDataStrLen.ToArray());
-                    else if (encode == StringEncoding.Asci) result = Encoding.ASCII.GetString(_listDataStrLen.ToArray());
-                    else result = Encoding.Unicode.GetString(_listDataStrLen.ToArray());
+                    if (encode == StringEncoding.UTF8) result = Encoding.UTF8.GetString(stringBytes.ToArray());
+                    else if (encode == StringEncoding.UTF7) result = Encoding.UTF7.GetString(stringBytes.ToArray());
+                    else if (encode == StringEncoding.UTF32) result = Encoding.UTF32.GetString(stringBytes.ToArray());
+                    else if (encode == StringEncoding.Asci) result = Encoding.ASCII.GetString(stringBytes.ToArray());
+                    else result = Encoding.Unicode.GetString(stringBytes.ToArray());
                 }
 
                 return result;
@@ -918,9 +918,9 @@ namespace System.Fire.Serialize
             else if (T == typeof(Regex))
             {
                 // Read order must match the writer: 2-byte options first, then the pattern.
-                UInt16 rxOpts = DeserializeObject<UInt16>(str, size, encode);
-                string rxexp = DeserializeObject<String>(str, size, encode);
-                return new Regex(rxexp, (RegexOptions)rxOpts);
+                UInt16 options = DeserializeObject<UInt16>(str, size, encode);
+                string pattern = DeserializeObject<String>(str, size, encode);
+                return new Regex(pattern, (RegexOptions)options);
             }
 
             // Standart Deserializer: MemoryStream
@@ -952,8 +952,8 @@ namespace System.Fire.Serialize
             // Standart Deserializer: Uniform (UKR) Sources (URI)
             else if (T == typeof(Uri))
             {
-                string s1 = DeserializeObject<String>(str, size, encode);
-                return new Uri(s1, UriKind.RelativeOrAbsolute);
+                string uri = DeserializeObject<String>(str, size, encode);
+                return new Uri(uri, UriKind.RelativeOrAbsolute);
             }
 
             // Standart Deserializer: Image
@@ -968,118 +968,118 @@ namespace System.Fire.Serialize
             // Standart Deserializer: Version
             else if (T == typeof(Version))
             {
-                int a1 = DeserializeObject<int>(str, size, encode);
-                int a2 = DeserializeObject<int>(str, size, encode);
-                int a3 = DeserializeObject<int>(str, size, encode);
-                int a4 = DeserializeObject<int>(str, size, encode);
-                return a3 < 0 ? new Version(a1, a2) : a4 < 0 ? new Version(a1, a2, a3) : new Version(a1, a2, a3, a4);
+                int major = DeserializeObject<int>(str, size, encode);
+                int minor = DeserializeObject<int>(str, size, encode);
+                int build = DeserializeObject<int>(str, size, encode);
+                int revision = DeserializeObject<int>(str, size, encode);
+                return build < 0 ? new Version(major, minor) : revision < 0 ? new Version(major, minor, build) : new Version(major, minor, build, revision);
             }
 
             // Standart Deserializer: Rectangle
             else if (T == typeof(Rectangle))
             {
-                int a1 = DeserializeObject<int>(str, size, encode);
-                int a2 = DeserializeObject<int>(str, size, encode);
-                int a3 = DeserializeObject<int>(str, size, encode);
-                int a4 = DeserializeObject<int>(str, size, encode);
-                return new Rectangle(a1, a2, a3, a4);
+                int x = DeserializeObject<int>(str, size, encode);
+                int y = DeserializeObject<int>(str, size, encode);
+                int width = DeserializeObject<int>(str, size, encode);
+                int height = DeserializeObject<int>(str, size, encode);
+                return new Rectangle(x, y, width, height);
             }
 
             // Standart Deserializer: RectangleF
             else if (T == typeof(RectangleF))
             {
-                float a1 = DeserializeObject<float>(str, size, encode);
-                float a2 = DeserializeObject<float>(str, size, encode);
-                float a3 = DeserializeObject<float>(str, size, encode);
-                float a4 = DeserializeObject<float>(str, size, encode);
-                return new RectangleF(a1, a2, a3, a4);
+                float x = DeserializeObject<float>(str, size, encode);
+                float y = DeserializeObject<float>(str, size, encode);
+                float width = DeserializeObject<float>(str, size, encode);
+                float height = DeserializeObject<float>(str, size, encode);
+                return new RectangleF(x, y, width, height);
             }
 
             // Standart Deserializer: Size
             else if (T == typeof(Size))
             {
-                int a1 = DeserializeObject<int>(str, size, encode);
-                int a2 = DeserializeObject<int>(str, size, encode);
-                return new Size(a1, a2);
+                int width = DeserializeObject<int>(str, size, encode);
+                int height = DeserializeObject<int>(str, size, encode);
+                return new Size(width, height);
             }
 
             // Standart Deserializer: SizeF
             else if (T == typeof(SizeF))
             {
-                float a1 = DeserializeObject<float>(str, size, encode);
-                float a2 = DeserializeObject<float>(str, size, encode);
-                return new SizeF(a1, a2);
+                float width = DeserializeObject<float>(str, size, encode);
+                float height = DeserializeObject<float>(str, size, encode);
+                return new SizeF(width, height);
             }
 
             // Standart Deserializer: Point
             else if (T == typeof(Point))
             {
-                int a1 = DeserializeObject<int>(str, size, encode);
-                int a2 = DeserializeObject<int>(str, size, encode);
-                return new Point(a1, a2);
+                int x = DeserializeObject<int>(str, size, encode);
+                int y = DeserializeObject<int>(str, size, encode);
+                return new Point(x, y);
             }
 
             // Standart Deserializer: PointF
             else if (T == typeof(PointF))
             {
-                float a1 = DeserializeObject<float>(str, size, encode);
-                float a2 = DeserializeObject<float>(str, size, encode);
-                return new PointF(a1, a2);
+                float x = DeserializeObject<float>(str, size, encode);
+                float y = DeserializeObject<float>(str, size, encode);
+                return new PointF(x, y);
             }
 
             // Standart Deserializer: Color
             else if (T == typeof(Color))
             {
-                byte a1 = DeserializeObject<byte>(str, size, encode);
-                byte a2 = DeserializeObject<byte>(str, size, encode);
-                byte a3 = DeserializeObject<byte>(str, size, encode);
-                byte a4 = DeserializeObject<byte>(str, size, encode);
-                return Color.FromArgb(a1, a2, a3, a4);
+                byte alpha = DeserializeObject<byte>(str, size, encode);
+                byte red = DeserializeObject<byte>(str, size, encode);
+                byte green = DeserializeObject<byte>(str, size, encode);
+                byte blue = DeserializeObject<byte>(str, size, encode);
+                return Color.FromArgb(alpha, red, green, blue);
             }
 
             // Standart Deserializer: Font
             else if (T == typeof(Font))
             {
-                byte a1 = DeserializeObject<byte>(str, size, encode);
-                float a2 = DeserializeObject<float>(str, size, encode);
-                byte a3 = DeserializeObject<byte>(str, size, encode);
-                string a4 = DeserializeObject<String>(str, size, encode);
-                return new Font(a4, a2, (FontStyle)a1, (GraphicsUnit)a3);
+                byte style = DeserializeObject<byte>(str, size, encode);
+                float emSize = DeserializeObject<float>(str, size, encode);
+                byte unit = DeserializeObject<byte>(str, size, encode);
+                string familyName = DeserializeObject<String>(str, size, encode);
+                return new Font(familyName, emSize, (FontStyle)style, (GraphicsUnit)unit);
             }
 
             // Standart Deserializer: CultureInfo
             else if (T == typeof(CultureInfo))
             {
-                int a1 = DeserializeObject<int>(str, size, encode);
-                return new CultureInfo(a1);
+                int lcid = DeserializeObject<int>(str, size, encode);
+                return new CultureInfo(lcid);
             }
 
             // Standart Deserializer: Bool
             else if (T == typeof(Boolean))
             {
-                byte[] t1 = new byte[1];
-                str.Read(t1, 0, 1);
-                return t1[0] == 0x1;
+                byte[] value = new byte[1];
+                str.Read(value, 0, 1);
+                return value[0] == 0x1;
             }
 
             // Standart Deserializer: SByte
             else if (T == typeof(SByte))
             {
-                byte[] t1 = new byte[1];
-                str.Read(t1, 0, 1);
+                byte[] value = new byte[1];
+                str.Read(value, 0, 1);
                 // Reverses the +128 shift from the writer. For example, a stored 0 gives -128 and
                 // a stored 255 gives 127.
-                return (SByte)(-128 + t1[0]);
+                return (SByte)(-128 + value[0]);
             }
 
             // Standart Deserializer: Char
             else if (T == typeof(Char))
             {
-                byte[] t1 = new byte[2];
-                str.Read(t1, 0, 2);
+                byte[] value = new byte[2];
+                str.Read(value, 0, 2);
                 // Reads the two bytes in host order, mirroring the writer, which did not convert
                 // them to big-endian.
-                return BitConverter.ToChar(t1, 0);
+                return BitConverter.ToChar(value, 0);
             }
 
             // Standart Deserializer: Decimal
@@ -1427,30 +1427,29 @@ namespace System.Fire.Serialize
             }
             else
             {
-                bool First = true;
-                List<object> Out = new List<object>();
-                while (First)
+                bool reading = true;
+                List<object> elements = new List<object>();
+                while (reading)
                 {
                     // Peeks one byte and rewinds, so the element reader sees the stream from its
                     // own start. This requires a seekable stream.
-                    long p = str.Position;
-                    byte[] t1 = new byte[1];
-                    str.Read(t1, 0, 1);
-                    str.Position = p;
+                    long position = str.Position;
+                    byte[] next = new byte[1];
+                    str.Read(next, 0, 1);
+                    str.Position = position;
 
-                    if (t1[0] == 0x00)
-                        First = false;
+                    if (next[0] == 0x00)
+                        reading = false;
                     else
                     {
-                        object testo = DeserializeObject(str, ElemType, size, encode);
-                        Out.Add(testo);
+                        elements.Add(DeserializeObject(str, ElemType, size, encode));
                     }
                 }
 
                 // Elements are collected before their count is known, then copied into an array
                 // of ElemType.
-                result = Array.CreateInstance(ElemType, Out.Count);
-                Array.Copy(Out.ToArray(), (Array)result, Out.Count);
+                result = Array.CreateInstance(ElemType, elements.Count);
+                Array.Copy(elements.ToArray(), (Array)result, elements.Count);
             }
 
             return result;
@@ -1592,14 +1591,12 @@ namespace System.Fire.Serialize
             {
                 // Array types have no parameterless constructor, so a length of 0 is passed to
                 // create an empty array.
-                Object defaultVal = Activator.CreateInstance(Ty, 0);
-                return defaultVal;
+                return Activator.CreateInstance(Ty, 0);
             }
             else
             {
                 // A non-public constructor is taken too, as FileAttachment's.
-                Object defaultVal = Activator.CreateInstance(Ty, true);
-                return defaultVal;
+                return Activator.CreateInstance(Ty, true);
             }
         }
 

@@ -214,21 +214,21 @@ namespace System.Fire.Serialize.Objects
         /// </summary>
         public void ToDataStream(Stream str, ArraySize size, StringEncoding encode)
         {
-            Serializer.SerializeObject(str, (object)_name, size, encode);
-            Serializer.SerializeObject(str, (object)_fullName, size, encode);
-            Serializer.SerializeObject(str, (object)_size, size, encode);
+            Serializer.SerializeObject(str, _name, size, encode);
+            Serializer.SerializeObject(str, _fullName, size, encode);
+            Serializer.SerializeObject(str, _size, size, encode);
             // If there is no loaded content and the file does not exist, an empty content is
             // written, so FromDataStream always finds one.
             if (_stream != null && _stream.Length > 0)
             {
-                Serializer.SerializeObject(str, (object)_stream, size, encode);
+                Serializer.SerializeObject(str, _stream, size, encode);
             }
             else if (_fi != null && System.IO.File.Exists(_fi.FullName))
             {
                 FileStream fs = new FileStream(_fi.FullName, FileMode.Open, FileAccess.Read);
                 // The length is written as uint, so a file of 4 GiB or more gets a truncated
                 // prefix.
-                Serializer.SerializeObject(str, (object)(uint)fs.Length, size, encode);
+                Serializer.SerializeObject(str, (uint)fs.Length, size, encode);
                 while (fs.Position < fs.Length)
                 {
                     byte[] buffer = new byte[1000];
@@ -238,7 +238,7 @@ namespace System.Fire.Serialize.Objects
                 fs.Close();
             }
             else
-                Serializer.SerializeObject(str, (object)(uint)0, size, encode);
+                Serializer.SerializeObject(str, (uint)0, size, encode);
         }
 
         /// <summary>
