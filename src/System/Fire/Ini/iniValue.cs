@@ -415,7 +415,7 @@ namespace System.Fire.Ini
             if (a == null)
                 return 0;
             // The sum is cast to byte without a check, so 250 + 10 gives 4.
-            return (byte)(((Int16)a.Int16) + b);
+            return (byte)(a.Int16 + b);
         }
 
         public static Int16 operator +(iniValue a, Int16 b)
@@ -456,7 +456,7 @@ namespace System.Fire.Ini
         {
             if (a == null)
                 return 0;
-            return (byte)(((Int16)a.Int16) - b);
+            return (byte)(a.Int16 - b);
         }
 
         public static Int16 operator -(iniValue a, Int16 b)
@@ -494,7 +494,7 @@ namespace System.Fire.Ini
         {
             if (a == null)
                 return 0;
-            return (byte)(((Int16)a.Int16) * b);
+            return (byte)(a.Int16 * b);
         }
 
         public static Int16 operator *(iniValue a, Int16 b)
@@ -530,7 +530,7 @@ namespace System.Fire.Ini
             if (a == null)
                 return 0;
             // Division by a zero byte or integer throws DivideByZeroException.
-            return (byte)(((Int16)a.Int16) / b);
+            return (byte)(a.Int16 / b);
         }
 
         public static Int16 operator /(iniValue a, Int16 b)
