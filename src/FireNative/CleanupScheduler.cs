@@ -12,7 +12,7 @@ namespace FireNative
         static string Name(string id) { FireApi.ValidateId(id); return "FIRE-" + id; }
         public static void Register(string id, string executable, DateTime expiresUtc)
         {
-            string e = Name(id); executable = Path.GetFullPath(executable);
+            string name = Name(id); executable = Path.GetFullPath(executable);
             // Expiry must be a UTC value in the future and within 25 hours, covering the one-day
             // repetition window with slack.
             if (!File.Exists(executable) || expiresUtc.Kind != DateTimeKind.Utc || expiresUtc <= DateTime.UtcNow || expiresUtc > DateTime.UtcNow.AddHours(25))
@@ -23,7 +23,7 @@ namespace FireNative
             // Probing GetTask before registering stops an existing cleanup task from being
             // silently replaced; a missing task surfaces as FileNotFoundException or a
             // COMException whose HRESULT means file not found, and any other COM error propagates.
-            try { folder.GetTask(e); throw new InvalidOperationException("FIRE cleanup task already exists"); } catch (FileNotFoundException) { } catch (COMException x) { if (x.ErrorCode != -2147024894) throw; }
+            try { folder.GetTask(name); throw new InvalidOperationException("FIRE cleanup task already exists"); } catch (FileNotFoundException) { } catch (COMException x) { if (x.ErrorCode != -2147024894) throw; }
             dynamic def = service.NewTask(0);
             def.RegistrationInfo.Description = "FIRE temporary tunnel cleanup";
             def.Principal.UserId = "SYSTEM"; def.Principal.LogonType = 5; def.Principal.RunLevel = 1;
@@ -37,7 +37,7 @@ namespace FireNative
             def.Triggers.Create(8);
             dynamic action = def.Actions.Create(0);
             action.Path = executable; action.Arguments = "--cleanup " + id;
-            folder.RegisterTaskDefinition(e, def, 2, "SYSTEM", null, 5, null);
+            folder.RegisterTaskDefinition(name, def, 2, "SYSTEM", null, 5, null);
         }
         public static void Remove(string id)
         {
