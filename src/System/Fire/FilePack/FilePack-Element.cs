@@ -231,7 +231,7 @@ namespace System.Fire.FilePack
         /// <param name="ID">Index of the extension</param>
         public FilePackElements.FileExtension Extension(byte ID)
         {
-            byte extT = (byte)((byte)this._settings | (byte)FilePackElements.eSet.Extantions);
+            byte extT = (byte)(this._settings | FilePackElements.eSet.Extantions);
             if (extT == (byte)this._settings)
                 return Extensions[ID];
             else

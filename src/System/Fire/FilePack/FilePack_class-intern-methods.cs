@@ -210,7 +210,7 @@ namespace System.Fire.FilePack
 
         private bool checkPW1()
         {
-            if ((byte)((byte)_settings | (byte)FilePackElements.eSet.UsePassword) == (byte)_settings)
+            if ((_settings | FilePackElements.eSet.UsePassword) == _settings)
             {
                 long TotalSum = 0; int SpecialSum = 0;
 
@@ -507,7 +507,7 @@ namespace System.Fire.FilePack
 
         public void exportToDirectory(string Dir)
         {
-            if ((byte)((byte)_settings | (byte)FilePackElements.eSet.ExportLocked) != (byte)_settings)
+            if ((_settings | FilePackElements.eSet.ExportLocked) != _settings)
             {
                 if (!Directory.Exists(Dir)) Directory.CreateDirectory(Dir);
 
@@ -544,7 +544,7 @@ namespace System.Fire.FilePack
 
         public void exportToDirectory(string Dir, bool Overwrite)
         {
-            if ((byte)((byte)_settings | (byte)FilePackElements.eSet.ExportLocked) != (byte)_settings)
+            if ((_settings | FilePackElements.eSet.ExportLocked) != _settings)
             {
                 if (!Directory.Exists(Dir)) Directory.CreateDirectory(Dir);
 
@@ -831,7 +831,7 @@ namespace System.Fire.FilePack
                         byte[] sizeBytes = BitConverter.GetBytes(Convert.ToInt64(fileinfos[iinfo].FileSize));
                         byte[] nameBytes = enc.GetBytes(fileinfos[iinfo].Name);
 
-                        fS.WriteByte((byte)(enc.GetBytes(fileinfos[iinfo].Name).Length));
+                        fS.WriteByte((byte)nameBytes.Length);
                         W.Write(sizeBytes);
                         fS.WriteByte(Convert.ToByte(fileinfos[iinfo].Type));
                         if (Settings.Extantions)
@@ -889,7 +889,7 @@ namespace System.Fire.FilePack
             BinaryWriter W = new BinaryWriter(fS);
             System.Text.Encoding enc = System.Text.Encoding.UTF8;
 
-            bool passW = ((byte)((byte)this._settings | (byte)FilePackElements.eSet.UsePassword) == (byte)this._settings) && _Password != "";
+            bool passW = ((this._settings | FilePackElements.eSet.UsePassword) == this._settings) && _Password != "";
             bool dataCrypt = ((this._settings | FilePackElements.eSet.Crypt) == this._settings) ;
             bool extantions = ((this._settings | FilePackElements.eSet.Extantions) == this._settings);
             
@@ -982,7 +982,7 @@ namespace System.Fire.FilePack
                         byte[] sizeBytes = BitConverter.GetBytes(Convert.ToInt64(fileinfos[iinfo].FileSize));
                         byte[] nameBytes = enc.GetBytes(fileinfos[iinfo].Name);
 
-                        fS.WriteByte((byte)(enc.GetBytes(fileinfos[iinfo].Name).Length));
+                        fS.WriteByte((byte)nameBytes.Length);
                         W.Write(sizeBytes);
                         fS.WriteByte(Convert.ToByte(fileinfos[iinfo].Type));
                         if (extantions)
@@ -1339,7 +1339,7 @@ namespace System.Fire.FilePack
                 {
                     reader.ReadByte();
                     FilePackElements.eSet set = (FilePackElements.eSet)reader.ReadByte();
-                    byte pwdCheck = (byte)((byte)set | (byte)FilePackElements.eSet.UsePassword);
+                    byte pwdCheck = (byte)(set | FilePackElements.eSet.UsePassword);
                     reader.Close();
                     S.Close();
                     S.Dispose();
