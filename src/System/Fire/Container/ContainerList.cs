@@ -23,6 +23,11 @@ namespace System.Fire.Container
         /// The stack array holds 512 slots, but CreateStack and Write only use ids 0 to 255.
         /// </summary>
         public const int StackSize = 512;
+
+        /// <summary>
+        /// container.cli stores the group count in one byte, so at most 255 groups exist.
+        /// </summary>
+        private const int MaxGroups = 255;
         int _maxContainerSize;
 
         /// <summary>
@@ -443,8 +448,7 @@ namespace System.Fire.Container
                         }
                 }
             }
-            // container.cli stores the group count in one byte, so at most 255 groups exist.
-            if ((!newMade) && (_container.Count < 255))
+            if ((!newMade) && (_container.Count < MaxGroups))
             {
                 // Neue Gruppe
                 int grpNum = _container.Count;
@@ -492,7 +496,7 @@ namespace System.Fire.Container
         /// </summary>
         public int CreateGroup()
         {
-            if (_container.Count == 255)
+            if (_container.Count == MaxGroups)
                 return -1;
             else
             {
@@ -508,7 +512,7 @@ namespace System.Fire.Container
         /// </summary>
         public int CreateGroup(int size)
         {
-            if (_container.Count == 255)
+            if (_container.Count == MaxGroups)
                 return -1;
             else
             {
@@ -1127,7 +1131,7 @@ namespace System.Fire.Container
                 // containers, and each existing group adds its missing containers up to 256. Unused
                 // slots are counted at the largest chunk size, existing containers at their own
                 // chunk size. One group of four containers gives 254 * 256 + 252 = 65276 unused slots.
-                num += ((255 - _container.Count) * 256);
+                num += ((MaxGroups - _container.Count) * 256);
 
                 for (int i = 0; i < _container.Count; i++)
                 {
